@@ -343,6 +343,8 @@ namespace Dratavo.FenlaLia.Common
 
 		public static void SafelySubmitAutoReport(Exception exception, String description)
 		{
+			try { SubmitAutoReport(exception, description); }
+			catch { }
 		}
 
 		/// <summary>

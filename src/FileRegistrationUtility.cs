@@ -7,19 +7,6 @@ using Dratavo.Extensions;
 namespace Dratavo.FenlaLia.Common
 {
     /// <summary>
-    /// Outcome of a registration step. Every value but Successful stops the chained steps that
-    /// check it.
-    /// </summary>
-    public enum FileAssociationResult
-    {
-        Successful,
-        UnauthorizedAccess,
-        CorruptGuid,
-        UnableToNotifyShell,
-		UnhandledException
-    }
-
-    /// <summary>
     /// Registers the install-package file type, its class entry and the "dratavo" link protocol under
     /// the current user's Software\Classes, so no machine-wide rights are needed.
     /// </summary>

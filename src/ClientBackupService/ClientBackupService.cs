@@ -1,17 +1,7 @@
 namespace Dratavo.FenlaLia.Common.ClientBackupService {
     
-    [System.ServiceModel.ServiceContractAttribute(Namespace="http://clientservice.example/", ConfigurationName="ClientBackupService.CClientBackupService")]
-    [System.CodeDom.Compiler.GeneratedCodeAttribute("System.ServiceModel", "3.0.0.0")]
-    public interface CClientBackupService {
-        
-        [System.ServiceModel.OperationContractAttribute(IsOneWay=true, Action="SaveUserBackup")]
-        void SaveUserBackup(CUserBackupMessage request);
-    }
-
     /// <remarks/>
-    [System.CodeDom.Compiler.GeneratedCodeAttribute("System.Xml", "4.0.30319.33440")]
     [System.SerializableAttribute()]
-    [System.Diagnostics.DebuggerStepThroughAttribute()]
     [System.ComponentModel.DesignerCategoryAttribute("code")]
     [System.Xml.Serialization.XmlTypeAttribute(AnonymousType=true, Namespace="http://clientservice.example/")]
     [System.Xml.Serialization.XmlRootAttribute(Namespace="http://clientservice.example/", IsNullable=false)]

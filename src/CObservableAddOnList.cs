@@ -1,0 +1,9 @@
+using System;
+
+namespace Dratavo.FenlaLia.Common
+{
+	[Serializable]
+	public class CObservableAddOnList : BaseObservableCollection<CInstalledAddOn>
+	{
+	}
+}

@@ -1,0 +1,9 @@
+using System;
+
+namespace Dratavo.FenlaLia.Common
+{
+	[Serializable]
+	public class CObservableGameInstanceList : BaseObservableCollection<CGameInstance>
+	{
+	}
+}

@@ -1,0 +1,12 @@
+using System;
+using System.Runtime.Serialization;
+
+namespace Dratavo.AddOns
+{
+	[Serializable]
+	[DataContract]
+	public class CAddOnAuthor
+	{
+		[DataMember] public string Name { get; set; }
+	}
+}

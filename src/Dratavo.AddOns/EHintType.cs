@@ -1,0 +1,8 @@
+namespace Dratavo.AddOns
+{
+	public enum EHintType
+	{
+		Registry,
+		FilePath
+	}
+}

@@ -1,0 +1,18 @@
+using System.Runtime.Serialization;
+
+namespace Dratavo.ClientService.Models
+{
+	[DataContract]
+	public class CServiceResponse<T>
+	{
+		public CServiceResponse(EServiceResponseStatus status, string message)
+		{
+			Status = status;
+			Message = message;
+		}
+
+		[DataMember] public EServiceResponseStatus Status { get; set; }
+		[DataMember] public string Message { get; set; }
+		[DataMember] public T Value { get; set; }
+	}
+}

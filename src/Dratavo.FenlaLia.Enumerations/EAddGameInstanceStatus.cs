@@ -1,0 +1,10 @@
+namespace Dratavo.FenlaLia.Enumerations
+{
+	public enum EAddGameInstanceStatus
+	{
+		Success,
+		Missing,
+		Incompatible,
+		Duplicate
+	}
+}

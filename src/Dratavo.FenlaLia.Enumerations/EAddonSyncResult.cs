@@ -1,0 +1,9 @@
+namespace Dratavo.FenlaLia.Enumerations
+{
+	public enum EAddonSyncResult
+	{
+		Success,
+		PreApply,
+		Failed
+	}
+}

@@ -1,0 +1,6 @@
+namespace Dratavo.FenlaLia.Enumerations
+{
+	public enum EBugReason
+	{
+	}
+}

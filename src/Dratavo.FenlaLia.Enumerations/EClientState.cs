@@ -1,0 +1,9 @@
+namespace Dratavo.FenlaLia.Enumerations
+{
+	public enum EClientState
+	{
+		LOCAL = 0,
+		ONLINE,
+		Shutdown
+	}
+}

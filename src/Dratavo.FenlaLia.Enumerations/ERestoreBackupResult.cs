@@ -1,0 +1,11 @@
+namespace Dratavo.FenlaLia.Enumerations
+{
+	public enum ERestoreBackupResult
+	{
+		Restored,
+		AlreadyRestored,
+		CouldNotCreateDirectory,
+		WebClientException,
+		Failed
+	}
+}

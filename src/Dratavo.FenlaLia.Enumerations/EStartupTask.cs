@@ -1,0 +1,12 @@
+namespace Dratavo.FenlaLia.Enumerations
+{
+	public enum EStartupTask
+	{
+		Firewall,
+		Connection,
+		GameDatabase,
+		AddOnDatabase,
+		GameInstanceDatabase,
+		CoreCheck
+	}
+}
