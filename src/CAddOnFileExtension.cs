@@ -14,8 +14,8 @@ namespace Dratavo.FenlaLia.Common
 		/// <returns>If returns <value>true</value> if the <see cref="CAddOnFile"/> meets or exceeds the <paramref name="releaseType" /></returns>
 		public static Boolean IsAcceptable( this CAddOnFile file, EFileType releaseType )
 		{
-			// Compares by SortIndex, so with Release asked for, Release and Alpha files pass and
-			// Beta does not.
+			// Compares by SortIndex, so with Beta asked for, Beta and Release files pass and
+			// Alpha does not.
 			return file.ReleaseType.SortIndex() >= releaseType.SortIndex();
 		}
 	}

@@ -6,7 +6,7 @@ namespace Dratavo.FenlaLia.Common
 	public static class EFileTypeExtension
 	{
 		/// <summary>
-		/// Sort index for Beta is 1, Release is 2, Alpha is 3, any other type is 0
+		/// Sort index for Alpha is 1, Beta is 2, Release is 3, any other type is 0
 		/// </summary>
 		/// <param name="fileType"></param>
 		/// <returns>an integer indicating file type sort index when sorting by stability</returns>
@@ -16,13 +16,13 @@ namespace Dratavo.FenlaLia.Common
 			Int32 sortType = 0;
 			switch ( fileType )
 			{
-				case EFileType.Beta:
+				case EFileType.Alpha:
 					sortType = 1;
 					break;
-				case EFileType.Release:
+				case EFileType.Beta:
 					sortType = 2;
 					break;
-				case EFileType.Alpha:
+				case EFileType.Release:
 					sortType = 3;
 					break;
 			}

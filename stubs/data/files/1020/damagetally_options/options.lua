@@ -1,0 +1,3 @@
+function DamageTally_ShowOptions()
+  print("DamageTally options")
+end

@@ -1,0 +1,1 @@
+DamageTallyFrame = CreateFrame("Frame", "DamageTallyFrame", UIParent)

@@ -1,0 +1,1 @@
+DamageTallyL = { TOTAL = "Total", PER_SECOND = "Per second" }

@@ -1,0 +1,1 @@
+for i = 1, 4 do UnitFramed:Create("party" .. i) end

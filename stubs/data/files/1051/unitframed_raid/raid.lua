@@ -1,0 +1,1 @@
+for i = 1, 40 do UnitFramed:Create("raid" .. i) end

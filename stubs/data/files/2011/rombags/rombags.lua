@@ -1,0 +1,3 @@
+function RomBags_Open()
+  for bag = 1, 6 do OpenBag(bag) end
+end

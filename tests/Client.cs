@@ -1,0 +1,93 @@
+using System;
+using System.IO;
+using System.Threading;
+using System.Windows.Threading;
+using Dratavo.ClientService.Models;
+using Dratavo.FenlaLia.Common;
+using Dratavo.FenlaLia.Common.Properties;
+using Xunit;
+
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace Dratavo.FenlaLia.Tests
+{
+	/// <summary>
+	/// Joins the client as FenlaLia.exe does: a main thread pumping CUtility.MainDispatcher, the startup tasks
+	/// and the sign-in, against the stand-ins that tests/run starts (its environment points the client at them).
+	/// </summary>
+	public static class Client
+	{
+		public const string PremiumUser = "PremiumPal", PremiumPassword = "Premium!123";
+		public const string FreeUser = "FreeRider", FreePassword = "Free#4567";
+
+		private static readonly Lazy<string> _startup = new Lazy<string>(() =>
+		{
+			StringWriter output = new StringWriter();
+			bool passed = OnMain(() => Program.Start(output));
+			Assert.True(passed, output.ToString());
+			return output.ToString();
+		});
+
+		static Client()
+		{
+			Thread main = new Thread(() => CUtility.MainDispatcher.RunUntil(() => false)) { IsBackground = true, Name = "Main" };
+			main.Start();
+			while (CUtility.MainDispatcher.CheckAccess())
+				Thread.Sleep(10);
+		}
+
+		/// <summary>
+		/// The startup tasks' output; runs them on the first call.
+		/// </summary>
+		public static string Startup { get { return _startup.Value; } }
+
+		public static T OnMain<T>(Func<T> work)
+		{
+			return (T)CUtility.MainDispatcher.Invoke(DispatcherPriority.Normal, work);
+		}
+
+		public static void OnMain(Action work)
+		{
+			CUtility.MainDispatcher.Invoke(DispatcherPriority.Normal, work);
+		}
+
+		/// <summary>
+		/// Starts the client if needed and signs in as the given user, the way the start asks for credentials.
+		/// </summary>
+		public static CLoginResult SignIn(string user = PremiumUser, string password = PremiumPassword)
+		{
+			string startup = Startup;
+			return OnMain(() =>
+			{
+				if (CServiceProxy.Instance.IsConnected && CServiceProxy.Instance.Username == user)
+					return new CLoginResult { IsSuccessful = true, Status = EAuthenticationStatus.Successful };
+				Settings.Default.Username = "";
+				Settings.Default.EncryptedPassword = "";
+				return Program.SignIn(new StringReader(user + "\n" + password + "\n"), TextWriter.Null);
+			});
+		}
+
+		/// <summary>
+		/// Waits, with the main thread pumping, until the condition holds or the time runs out.
+		/// </summary>
+		public static bool WaitFor(Func<bool> condition, int seconds = 60)
+		{
+			DateTime end = DateTime.UtcNow.AddSeconds(seconds);
+			while (DateTime.UtcNow < end)
+			{
+				if (OnMain(condition))
+					return true;
+				Thread.Sleep(100);
+			}
+			return false;
+		}
+
+		/// <summary>
+		/// A new lower-case folder under the run's HOME (the client lower-cases the paths it is handed).
+		/// </summary>
+		public static DirectoryInfo NewFolder(string name)
+		{
+			return Directory.CreateDirectory(Path.Combine(Environment.GetEnvironmentVariable("HOME"), name.ToLowerInvariant() + "-" + CUtility.UniqueNumber));
+		}
+	}
+}
