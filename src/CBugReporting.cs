@@ -229,6 +229,7 @@ namespace Dratavo.FenlaLia.Common
 
 			// The filter header is checked before Location, so a filtered reply reports an
 			// out-of-date client even if it also carries a ticket location.
+			using (response) // an open response holds its connection: after two, the next post times out
 			if (response.Headers != null && response.Headers.AllKeys != null && response.Headers.AllKeys.Contains("X-FenlaLia-Filtered"))
 			{ return new CBugReportResponse(EBugReportStatus.OutOfDateClient); }
 			else if (response.Headers != null && response.Headers.AllKeys != null && response.Headers.AllKeys.Contains("Location"))

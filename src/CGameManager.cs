@@ -211,7 +211,7 @@ namespace Dratavo.FenlaLia.Common
 				// A null result here means the path matched an existing instance, and the loop
 				// moves on to the next game.
 				if (instance != null) {
-					instance.Initialize();
+					CGameInstanceDatabase.Instance.InitializeInstances();
 					instance.CheckForUpdates();
 					break;
 				}

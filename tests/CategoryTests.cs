@@ -39,5 +39,17 @@ namespace Dratavo.FenlaLia.Tests
 				FeedGame.Remove(game);
 			}
 		}
+
+		/// <summary>
+		/// The categories the startup loads from the service's feed are listed that way for each game.
+		/// </summary>
+		[Fact]
+		public void StartupLoadsTheCategoryFeedInThatOrder()
+		{
+			Assert.Contains("Startup passed", Client.Startup);
+			Assert.Equal(new[] { "All", "Combat", "Damage Meters", "Unit Frames", "Libraries", "Map & Minimap", "Quests" },
+				CCategoryDatabase.Instance.GetAllByGameID(1).Select(p => p.Name));
+			Assert.Equal(new[] { "All", "Bags & Inventory", "Combat", "Unit Frames", "Libraries" }, CCategoryDatabase.Instance.GetAllByGameID(2).Select(p => p.Name));
+		}
 	}
 }

@@ -20,6 +20,7 @@ using System.Security.Cryptography.X509Certificates;
 using System.ServiceModel;
 using System.ServiceModel.Channels;
 using System.Text;
+using System.Text.RegularExpressions;
 using System.Threading;
 using Dratavo.AddOns;
 using Dratavo.DownloadSecurity.Tokens;
@@ -415,7 +416,7 @@ namespace FenlaLia.Stubs
 			}
 		}
 
-		/// <summary>projects/&lt;id or slug&gt;/create-ticket/ (POST form) and projects/&lt;id or slug&gt;/tickets/ (GET).</summary>
+		/// <summary>projects/&lt;id or slug&gt;/create-ticket/ (POST form; author opt-out → 403, client older than the add-on's minimum → filtered) and projects/&lt;id or slug&gt;/tickets/ (GET).</summary>
 		private static HttpMessage Tracker(HttpMessage request, string method, Uri uri)
 		{
 			string[] path = uri.AbsolutePath.Trim('/').Split('/');
@@ -439,6 +440,12 @@ namespace FenlaLia.Stubs
 			if (user == null || field("user_key") != expected) return HttpMessage.Text(401, "Unauthorized", "unknown user or wrong user_key");
 			if (addon.AuthorOptOut) return HttpMessage.Text(403, "Forbidden", "the author of " + addon.Name + " takes no tickets");
 			if (field("name") == "") return HttpMessage.Text(400, "Bad Request", "a ticket needs a name");
+			// Tickets from clients older than the add-on's minimum (read off the User-Agent "FenlaLia/<version> ...")
+			// are filtered, unless the client asks to bypass the filter.
+			Match client = Regex.Match(request.Header("User-Agent") ?? "", @"FenlaLia/(\d+(?:\.\d+)*)");
+			if (addon.MinClientVersion != null && !string.Equals(request.Header("x-fenlalia-bypass-filter"), "true", StringComparison.OrdinalIgnoreCase)
+				&& (!client.Success || new Version(client.Groups[1].Value) < new Version(addon.MinClientVersion)))
+				return HttpMessage.Response(200, "OK", "text/plain; charset=utf-8", Encoding.UTF8.GetBytes("filtered: " + addon.Name + " takes tickets from FenlaLia " + addon.MinClientVersion + " on\n"), "X-FenlaLia-Filtered", "true");
 			Ticket ticket;
 			lock (_tickets)
 			{

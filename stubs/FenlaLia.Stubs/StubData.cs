@@ -97,6 +97,8 @@ namespace FenlaLia.Stubs
 		[XmlAttribute] public string Categories;
 		[XmlAttribute] public EProjectStatus Status = EProjectStatus.Normal;
 		[XmlAttribute] public bool AuthorOptOut;
+		/// <summary>The oldest client version whose tickets the tracker takes for this add-on (none: any).</summary>
+		[XmlAttribute] public string MinClientVersion;
 		public string Description;
 		[XmlElement("file")] public List<FileData> Files = new List<FileData>();
 	}
