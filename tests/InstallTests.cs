@@ -35,6 +35,7 @@ namespace Dratavo.FenlaLia.Tests
 			Assert.True(Client.WaitFor(() => Idle(instance)));
 			Assert.Contains("2.0", File.ReadAllText(Path.Combine(addOns, "damagetally", "damagetally.toc")));
 			Assert.Equal(1021, instance.GetAddOnById(102).InstalledFile.Id);
+			Assert.Equal("Recently Updated", instance.GetAddOnById(102).StatusText);
 
 			Assert.True(Client.OnMain(() => instance.UninstallAddOn(102, false, true, true)));
 			Assert.Empty(Directory.GetDirectories(addOns));

@@ -11,8 +11,8 @@ namespace Dratavo.FenlaLia.Enumerations
 		NewlyUpdated = 3,
 		Ignore = 4,
 		WorkingCopy = 5,
-		UpgradeComplete = 6,
 		ReInstall = 7,
-		Updated = UpToDate
+		Updated = UpToDate,
+		UpgradeComplete = NewlyUpdated
 	}
 }
