@@ -357,6 +357,13 @@ namespace Dratavo.FenlaLia.Common
         /// </summary>
         private void ProcessQueue()
         {
+            // Runs on the main thread only: two passes at once could both pick the same pending task.
+            if (!CUtility.MainDispatcher.CheckAccess())
+            {
+                CUtility.MainDispatcher.Invoke(DispatcherPriority.Background, (Action)ProcessQueue);
+                return;
+            }
+
             // While stopped, nothing is pruned or started; tasks simply accumulate.
             if (!this.Started)
                 return;

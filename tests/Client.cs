@@ -83,6 +83,20 @@ namespace Dratavo.FenlaLia.Tests
 		}
 
 		/// <summary>
+		/// Copies the module folders of a stand-in add-on file (stubs/data/files/&lt;fileId&gt;) into an add-on folder.
+		/// </summary>
+		public static void CopyModules(int fileId, string addOns)
+		{
+			DirectoryInfo from = new DirectoryInfo(Path.Combine(Environment.GetEnvironmentVariable("FENLALIA_STUBS_DATA"), "files", fileId.ToString()));
+			foreach (FileInfo file in from.GetFiles("*", SearchOption.AllDirectories))
+			{
+				string target = Path.Combine(addOns, file.FullName.Substring(from.FullName.Length + 1));
+				Directory.CreateDirectory(Path.GetDirectoryName(target));
+				file.CopyTo(target);
+			}
+		}
+
+		/// <summary>
 		/// A new lower-case folder under the run's HOME (the client lower-cases the paths it is handed).
 		/// </summary>
 		public static DirectoryInfo NewFolder(string name)

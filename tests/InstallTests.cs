@@ -212,16 +212,8 @@ namespace Dratavo.FenlaLia.Tests
 			string addOns = Directory.CreateDirectory(Path.Combine(folder.FullName, "interface", "addons")).FullName;
 			File.WriteAllText(Path.Combine(folder.FullName, exe), "");
 			foreach (int file in files)
-				foreach (string module in Directory.GetDirectories(Path.Combine(Environment.GetEnvironmentVariable("FENLALIA_STUBS_DATA"), "files", file.ToString())))
-					Copy(module, Path.Combine(addOns, Path.GetFileName(module)));
+				Client.CopyModules(file, addOns);
 			return UpdateCheckTests.NewInstance(folder);
-		}
-
-		private static void Copy(string from, string to)
-		{
-			Directory.CreateDirectory(to);
-			foreach (string file in Directory.GetFiles(from))
-				File.Copy(file, Path.Combine(to, Path.GetFileName(file)));
 		}
 	}
 }

@@ -20,8 +20,7 @@ namespace Dratavo.FenlaLia.Tests
 			DirectoryInfo folder = GameDetectionTests.MakeGame(Client.NewFolder("saved"), "Wow.exe");
 			string addOns = Path.Combine(folder.FullName, "interface", "addons");
 			foreach (int file in new[] { 1011, 1020, 1031 })
-				foreach (string module in Directory.GetDirectories(Path.Combine(Environment.GetEnvironmentVariable("FENLALIA_STUBS_DATA"), "files", file.ToString())))
-					Copy(module, Path.Combine(addOns, Path.GetFileName(module)));
+				Client.CopyModules(file, addOns);
 			CGameInstance instance = Client.OnMain(() => CGameManager.Instance.AddGameFromFilePath(folder.FullName)).Instance;
 			Assert.True(Client.WaitFor(() => !instance.IsScanning && instance.InstalledAddOns.Count == 3));
 			Client.OnMain(() =>
@@ -42,15 +41,6 @@ namespace Dratavo.FenlaLia.Tests
 				back.InstalledAddOns.OrderBy(p => p.Id).Select(p => p.Name + " " + p.InstalledFile.Id + " " + p.StatusText + " " + p.PreferenceReleaseType));
 			Assert.NotEmpty(back.CachedScans);
 			Assert.Equal(instance.CachedScans.Select(p => p.Foldername + p.Fingerprint + p.Status), back.CachedScans.Select(p => p.Foldername + p.Fingerprint + p.Status));
-		}
-
-		private static void Copy(string from, string to)
-		{
-			Directory.CreateDirectory(to);
-			foreach (string file in Directory.GetFiles(from))
-				File.Copy(file, Path.Combine(to, Path.GetFileName(file)));
-			foreach (string folder in Directory.GetDirectories(from))
-				Copy(folder, Path.Combine(to, Path.GetFileName(folder)));
 		}
 	}
 }

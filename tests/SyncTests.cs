@@ -159,7 +159,7 @@ namespace Dratavo.FenlaLia.Tests
 			File.WriteAllText(Path.Combine(folder.FullName, "Wow.exe"), "");
 			string addOns = Directory.CreateDirectory(Path.Combine(folder.FullName, "interface", "addons")).FullName;
 			foreach (int fileId in fileIds)
-				Copy(new DirectoryInfo(Path.Combine(Environment.GetEnvironmentVariable("FENLALIA_STUBS_DATA"), "files", fileId.ToString())), addOns);
+				Client.CopyModules(fileId, addOns);
 			if (like != null)
 				File.Copy(CGameManager.GetMetaFilePath(like.InstallPath), CGameManager.GetMetaFilePath(folder.FullName));
 			CGameInstance instance = Client.OnMain(() => CGameManager.Instance.AddGameFromFilePath(folder.FullName)).Instance;
@@ -172,16 +172,6 @@ namespace Dratavo.FenlaLia.Tests
 		{
 			if (instance != null)
 				Client.OnMain(() => CGameInstanceDatabase.Instance.GamesInstances.RemoveSafely(instance));
-		}
-
-		private static void Copy(DirectoryInfo from, string to)
-		{
-			foreach (FileInfo file in from.GetFiles("*", SearchOption.AllDirectories))
-			{
-				string target = Path.Combine(to, file.FullName.Substring(from.FullName.Length + 1));
-				Directory.CreateDirectory(Path.GetDirectoryName(target));
-				file.CopyTo(target);
-			}
 		}
 
 		private static bool Idle()

@@ -25,7 +25,7 @@ namespace Dratavo.FenlaLia.Tests
 			CGameInstance instance = NewInstance(folder);
 
 			foreach (int file in new[] { 1011, 1020, 1031, 1041, 1051 })
-				Copy(new DirectoryInfo(Path.Combine(Environment.GetEnvironmentVariable("FENLALIA_STUBS_DATA"), "files", file.ToString())), addOns);
+				Client.CopyModules(file, addOns);
 			File.AppendAllText(Path.Combine(addOns, "unitframed_party", "party.lua"), "-- changed\n");
 			File.AppendAllText(Path.Combine(addOns, "questscroll", "questscroll.lua"), "-- changed\n");
 			File.AppendAllText(Path.Combine(addOns, "minimapper", "minimapper.lua"), "-- work in progress\n");
@@ -128,16 +128,6 @@ namespace Dratavo.FenlaLia.Tests
 		private static void Invoke(CGameInstance instance, string method, params object[] args)
 		{
 			typeof(CGameInstance).GetMethod(method, BindingFlags.NonPublic | BindingFlags.Instance).Invoke(instance, args);
-		}
-
-		private static void Copy(DirectoryInfo from, string to)
-		{
-			foreach (FileInfo file in from.GetFiles("*", SearchOption.AllDirectories))
-			{
-				string target = Path.Combine(to, file.FullName.Substring(from.FullName.Length + 1));
-				Directory.CreateDirectory(Path.GetDirectoryName(target));
-				file.CopyTo(target);
-			}
 		}
 
 		/// <summary>
