@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.Net;
 using System.Threading;
 using System.Windows.Threading;
 using Dratavo.ClientService.Models;
@@ -34,6 +35,10 @@ namespace Dratavo.FenlaLia.Tests
 			main.Start();
 			while (CUtility.MainDispatcher.CheckAccess())
 				Thread.Sleep(10);
+
+			// The stand-in answers every user unpaid; only this call of the tests makes the premium user premium.
+			using (WebClient web = CHttpUtility.GetWebClient())
+				web.UploadString("http://clientservice.example/test/premium", PremiumUser);
 		}
 
 		/// <summary>

@@ -257,6 +257,8 @@ namespace FenlaLia.Stubs
 					case "clientservice.example":
 						if (uri.AbsolutePath == "/ClientConnectionTest.html")
 							return HttpMessage.Response(200, "OK", "text/html", Encoding.UTF8.GetBytes("<html><body>Client Connection Test Success</body></html>"));
+						if (uri.AbsolutePath == "/test/premium" && method == "POST")
+							return SetPremium(Encoding.UTF8.GetString(request.Body).Trim());
 						return ForwardToServices(request, method, uri);
 					case "clientupdate.example": return StaticFile(uri);
 					case "www.tracker.example": return Tracker(request, method, uri);
@@ -268,6 +270,15 @@ namespace FenlaLia.Stubs
 				Log("error on {0}: {1}", uri, ex);
 				return HttpMessage.Text(500, "Internal Server Error", ex.Message);
 			}
+		}
+
+		/// <summary>Test-only: makes a user premium. Every user is unpaid until a test asks for this.</summary>
+		private static HttpMessage SetPremium(string name)
+		{
+			UserData user = _state.Data.Users.FirstOrDefault(u => u.Name == name);
+			if (user == null) return HttpMessage.Text(404, "Not Found", "no user " + name);
+			lock (_state.Lock) user.Premium = true;
+			return HttpMessage.Text(200, "OK", name + " is premium");
 		}
 
 		private static HttpMessage ForwardToServices(HttpMessage request, string method, Uri uri)

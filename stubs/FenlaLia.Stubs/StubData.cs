@@ -19,7 +19,7 @@ namespace FenlaLia.Stubs
 		[XmlAttribute] public int Id;
 		[XmlAttribute] public string Name;
 		[XmlAttribute] public string Password;
-		[XmlAttribute] public bool Premium;
+		[XmlIgnore] public bool Premium; // unpaid until a test's own call sets it (Program.SetPremium)
 		[XmlAttribute] public string Email;
 	}
 
