@@ -15,29 +15,22 @@ namespace Dratavo.FenlaLia.Tests
 		[Fact]
 		public void GameCategoriesListAllThenTopLevelEachWithItsChildren()
 		{
-			CGame game = FeedGame.Add(9002);
-			try
+			CGame game = Client.FeedGame(1);
+			// A database of its own, filled as the feed loads it (its data list), ordered as Initialize does.
+			CCategoryDatabase database = new CCategoryDatabase();
+			List<int> games = CGameDatabase.Instance.Games.Select(p => p.ID).ToList();
+			database.Categories.AddRange(new[]
 			{
-				// A database of its own, filled as the feed loads it (its data list), ordered as Initialize does.
-				CCategoryDatabase database = new CCategoryDatabase();
-				List<int> games = CGameDatabase.Instance.Games.Select(p => p.ID).ToList();
-				database.Categories.AddRange(new[]
-				{
-					new CCategory { Id = 10, Name = "Zones", GameIDs = new List<int> { 9002 } },
-					new CCategory { Id = 11, ParentId = 10, Name = "Raids", GameIDs = new List<int> { 9002 } },
-					new CCategory { Id = 12, ParentId = 10, Name = "Maps", GameIDs = new List<int> { 9002 } },
-					new CCategory { Id = 0, Name = "All", GameIDs = games },
-					new CCategory { Id = 20, Name = "Bags", GameIDs = new List<int> { 9002 } },
-					new CCategory { Id = 21, ParentId = 20, Name = "Sorting", GameIDs = new List<int> { 9002 } },
-					new CCategory { Id = 30, Name = "Arena", GameIDs = new List<int> { 9999 } }
-				});
-				Assert.True(database.CreateOrderedCategoryList());
-				Assert.Equal(new[] { "All", "Bags", "Sorting", "Zones", "Maps", "Raids" }, database.GetAllByGameID(9002).Select(p => p.Name));
-			}
-			finally
-			{
-				FeedGame.Remove(game);
-			}
+				new CCategory { Id = 10, Name = "Zones", GameIDs = new List<int> { game.ID } },
+				new CCategory { Id = 11, ParentId = 10, Name = "Raids", GameIDs = new List<int> { game.ID } },
+				new CCategory { Id = 12, ParentId = 10, Name = "Maps", GameIDs = new List<int> { game.ID } },
+				new CCategory { Id = 0, Name = "All", GameIDs = games },
+				new CCategory { Id = 20, Name = "Bags", GameIDs = new List<int> { game.ID } },
+				new CCategory { Id = 21, ParentId = 20, Name = "Sorting", GameIDs = new List<int> { game.ID } },
+				new CCategory { Id = 30, Name = "Arena", GameIDs = new List<int> { 9999 } }
+			});
+			Assert.True(database.CreateOrderedCategoryList());
+			Assert.Equal(new[] { "All", "Bags", "Sorting", "Zones", "Maps", "Raids" }, database.GetAllByGameID(game.ID).Select(p => p.Name));
 		}
 
 		/// <summary>

@@ -1,8 +1,10 @@
 using System;
 using System.IO;
+using System.Linq;
 using System.Net;
 using System.Threading;
 using System.Windows.Threading;
+using Dratavo.AddOns;
 using Dratavo.ClientService.Models;
 using Dratavo.FenlaLia.Common;
 using Dratavo.FenlaLia.Common.Properties;
@@ -85,6 +87,15 @@ namespace Dratavo.FenlaLia.Tests
 				Thread.Sleep(100);
 			}
 			return false;
+		}
+
+		/// <summary>
+		/// A game as the stand-in's Games feed delivered it at startup.
+		/// </summary>
+		public static CGame FeedGame(int id)
+		{
+			Assert.Contains("Startup passed", Startup);
+			return CGameDatabase.Instance.Games.First(p => p.ID == id);
 		}
 
 		/// <summary>

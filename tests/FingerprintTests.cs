@@ -17,30 +17,23 @@ namespace Dratavo.FenlaLia.Tests
 		[Fact]
 		public void CachedScanExpiresOnChangeAndFingerprintIgnoresWhitespace()
 		{
-			CGame game = FeedGame.Add(9001);
-			try
-			{
-				DirectoryInfo install = Client.NewFolder("fingerprint");
-				CGameInstance instance = new CGameInstance(9001, game.ID, "fingerprint", install.FullName, null);
-				string module = Directory.CreateDirectory(Path.Combine(install.FullName, "interface", "addons", "foo")).FullName;
-				File.WriteAllText(Path.Combine(module, "foo.toc"), "## Title: Foo\nfoo.lua\n");
-				File.WriteAllText(Path.Combine(module, "foo.lua"), "local a = 1\nprint(a)\n");
+			CGame game = Client.FeedGame(1);
+			DirectoryInfo install = Client.NewFolder("fingerprint");
+			CGameInstance instance = new CGameInstance(9001, game.ID, "fingerprint", install.FullName, null);
+			string module = Directory.CreateDirectory(Path.Combine(install.FullName, "interface", "addons", "foo")).FullName;
+			File.WriteAllText(Path.Combine(module, "foo.toc"), "## Title: Foo\nfoo.lua\n");
+			File.WriteAllText(Path.Combine(module, "foo.lua"), "local a = 1\nprint(a)\n");
 
-				CScanResult first = Scan(instance);
-				Assert.Same(first, Scan(instance));
+			CScanResult first = Scan(instance);
+			Assert.Same(first, Scan(instance));
 
-				Change(module, "local  a=1\r\n\tprint( a )\r\n\r\n");
-				CScanResult spaced = Scan(instance);
-				Assert.NotSame(first, spaced);
-				Assert.Equal(first.Fingerprint, spaced.Fingerprint);
+			Change(module, "local  a=1\r\n\tprint( a )\r\n\r\n");
+			CScanResult spaced = Scan(instance);
+			Assert.NotSame(first, spaced);
+			Assert.Equal(first.Fingerprint, spaced.Fingerprint);
 
-				Change(module, "local a = 2\nprint(a)\n");
-				Assert.NotEqual(first.Fingerprint, Scan(instance).Fingerprint);
-			}
-			finally
-			{
-				FeedGame.Remove(game);
-			}
+			Change(module, "local a = 2\nprint(a)\n");
+			Assert.NotEqual(first.Fingerprint, Scan(instance).Fingerprint);
 		}
 
 		private static void Change(string module, string lua)

@@ -40,7 +40,7 @@ namespace Dratavo.FenlaLia.Tests
 		[Fact]
 		public void InstalledAddOnHasUpdateUnderItsInstancePreferences()
 		{
-			CGame game = FeedGame.Add(9003);
+			CGame game = Client.FeedGame(1);
 			CGameInstance instance = new CGameInstance(9003, game.ID, "latest", Client.NewFolder("latest").FullName, null);
 			CGameInstanceDatabase.Instance.GamesInstances.AddSafely(instance);
 			try
@@ -63,7 +63,6 @@ namespace Dratavo.FenlaLia.Tests
 			finally
 			{
 				CGameInstanceDatabase.Instance.GamesInstances.RemoveSafely(instance);
-				FeedGame.Remove(game);
 			}
 		}
 	}

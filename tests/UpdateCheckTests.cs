@@ -61,39 +61,32 @@ namespace Dratavo.FenlaLia.Tests
 		[Fact]
 		public void MatchesWhoseModuleFoldersAreMissingAreDropped()
 		{
-			CGame game = FeedGame.Add(9004);
-			try
-			{
-				CGameInstance instance = new CGameInstance(9004, game.ID, "matchcheck", Client.NewFolder("matchcheck").FullName, null);
-				foreach (string module in new[] { "a", "b", "c", "d", "e" })
-					Directory.CreateDirectory(Path.Combine(instance.AddOnPath.FullName, module));
+			CGame game = Client.FeedGame(1);
+			CGameInstance instance = new CGameInstance(9004, game.ID, "matchcheck", Client.NewFolder("matchcheck").FullName, null);
+			foreach (string module in new[] { "a", "b", "c", "d", "e" })
+				Directory.CreateDirectory(Path.Combine(instance.AddOnPath.FullName, module));
 
-				List<CFingerprintMatch> matches = new List<CFingerprintMatch>
-				{
-					Match<CFingerprintMatch>(1, "a"), Match<CFingerprintMatch>(2, "a", "x"),
-					Match<CFingerprintMatch>(3, "a", "b", "x"), Match<CFingerprintMatch>(4, "a", "x", "y"),
-					Match<CFingerprintMatch>(5, "a", "b", "c", "d", "x"), Match<CFingerprintMatch>(6, "a", "b", "c", "x", "y"),
-					Match<CFingerprintMatch>(7, "a", "b", "c", "d", "e", "x"), Match<CFingerprintMatch>(8, "a", "b", "c", "d", "x", "y")
-				};
-				Invoke(instance, "ProcessIncorrectMatches", matches);
-				Assert.Equal(new[] { 1, 3, 5, 7 }, matches.Select(p => p.Id));
-
-				CFingerprintMatchResult result = new CFingerprintMatchResult
-				{
-					ExactMatches = new List<CFingerprintMatch> { Match<CFingerprintMatch>(1, "a") },
-					PartialMatches = new List<CFingerprintMatch> { Match<CFingerprintMatch>(3, "a", "b") }
-				};
-				List<CFuzzyMatch> fuzzy = new List<CFuzzyMatch>
-				{
-					Match<CFuzzyMatch>(1, "a"), Match<CFuzzyMatch>(3, "b"), Match<CFuzzyMatch>(9, "a", "x"), Match<CFuzzyMatch>(10, "a", "b", "c")
-				};
-				Invoke(instance, "processIncorrectMatches", fuzzy, result);
-				Assert.Equal(new[] { 10 }, fuzzy.Select(p => p.Id));
-			}
-			finally
+			List<CFingerprintMatch> matches = new List<CFingerprintMatch>
 			{
-				FeedGame.Remove(game);
-			}
+				Match<CFingerprintMatch>(1, "a"), Match<CFingerprintMatch>(2, "a", "x"),
+				Match<CFingerprintMatch>(3, "a", "b", "x"), Match<CFingerprintMatch>(4, "a", "x", "y"),
+				Match<CFingerprintMatch>(5, "a", "b", "c", "d", "x"), Match<CFingerprintMatch>(6, "a", "b", "c", "x", "y"),
+				Match<CFingerprintMatch>(7, "a", "b", "c", "d", "e", "x"), Match<CFingerprintMatch>(8, "a", "b", "c", "d", "x", "y")
+			};
+			Invoke(instance, "ProcessIncorrectMatches", matches);
+			Assert.Equal(new[] { 1, 3, 5, 7 }, matches.Select(p => p.Id));
+
+			CFingerprintMatchResult result = new CFingerprintMatchResult
+			{
+				ExactMatches = new List<CFingerprintMatch> { Match<CFingerprintMatch>(1, "a") },
+				PartialMatches = new List<CFingerprintMatch> { Match<CFingerprintMatch>(3, "a", "b") }
+			};
+			List<CFuzzyMatch> fuzzy = new List<CFuzzyMatch>
+			{
+				Match<CFuzzyMatch>(1, "a"), Match<CFuzzyMatch>(3, "b"), Match<CFuzzyMatch>(9, "a", "x"), Match<CFuzzyMatch>(10, "a", "b", "c")
+			};
+			Invoke(instance, "processIncorrectMatches", fuzzy, result);
+			Assert.Equal(new[] { 10 }, fuzzy.Select(p => p.Id));
 		}
 
 		/// <summary>
