@@ -57,7 +57,7 @@ namespace Dratavo.FenlaLia.Common
 				TData data;
 				using (FileStream input = File.OpenRead(unzippedFilename))
 				{
-					data = (TData)new BinaryFormatter().Deserialize(input);
+					data = (TData)new BinaryFormatter { Binder = new CFeedSerializationBinder() }.Deserialize(input);
 				}
 				lock (_collectionLock)
 				{

@@ -248,7 +248,7 @@ namespace Dratavo.FenlaLia.Common
 				_unzippedFilename = CUtility.GetNextTempfile(".zip");
 				Common.Utility.UncompressFile(_zippedFilename, _unzippedFilename);
 
-				BinaryFormatter formatter = new BinaryFormatter();
+				BinaryFormatter formatter = new BinaryFormatter { Binder = new CFeedSerializationBinder() };
 				List<CAddOn> result = null;
 
 				// Now load it up in the database

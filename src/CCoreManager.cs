@@ -84,9 +84,10 @@ namespace Dratavo.FenlaLia.Common
 
         public static void Shutdown(bool appExiting)
         {
+            bool wasOnline = State != EClientState.LOCAL;
             ChangeState(EClientState.LOCAL);
 
-            if (appExiting || State != EClientState.LOCAL)
+            if (appExiting || wasOnline)
             {
                 CStartupManager.Shutdown();
                 BaseSingleton<CGameInstanceDatabase>.Instance.Shutdown();

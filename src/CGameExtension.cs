@@ -95,10 +95,14 @@ namespace Dratavo.FenlaLia.Common
 					//Sometimes that starting folder is to a directory with no subfolders so let's not break it
 					DirectoryInfo[] settingsFolders;
 					// A wildcard file filter means files are named after the module, so every
-					// direct subfolder is searched. Otherwise only folders named after the module
-					// are searched, at any depth.
+					// direct subfolder is searched, or the starting folder itself when it has none.
+					// Otherwise only folders named after the module are searched, at any depth.
 					if (game.AddOnSettingsFileFilter.Contains("*"))
+					{
 						settingsFolders = settingsDir.GetDirectories();
+						if (settingsFolders.Length == 0)
+							settingsFolders = new[] { settingsDir };
+					}
 					else
 						settingsFolders = settingsDir.GetDirectories(moduleName, SearchOption.AllDirectories);
 

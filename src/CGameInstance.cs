@@ -1020,13 +1020,13 @@ namespace Dratavo.FenlaLia.Common {
             // initialized.
             InstallPath = CUtility.GetNormalizedPath(InstallPath);
             List<CInstalledAddOn> pList = new List<CInstalledAddOn>();
-            // Entries are copied to a separate list first, because RemoveAddOn modifies the
+            // Entries are copied to a separate list first, because removing them modifies the
             // collection being enumerated.
             foreach (CInstalledAddOn pInstalledAddon in InstalledAddOns.Where(p => p == null || p.ParentAddOn == null)) //remove all NULL addons
                 pList.Add(pInstalledAddon);
 
             foreach (CInstalledAddOn pInstalledAddon in pList)
-                RemoveAddOn(pInstalledAddon.Id);
+                mInstalledAddOns.RemoveSafely(pInstalledAddon);
             // An entry with an unknown status is assumed up to date after an upgrade.
             foreach (CInstalledAddOn pInstalledAddon in InstalledAddOns.Where(p => p.Status == EAddOnStatus.None)) //update all unknown status addons
                 pInstalledAddon.Status = EAddOnStatus.Updated;
@@ -1060,7 +1060,7 @@ namespace Dratavo.FenlaLia.Common {
 
         public void CheckForPatch() {
             CPatchManager mRequest = new CPatchManager();
-            mRequest.GetGameVersion();
+            mRequest.GetGameVersion(Path.Combine(InstallPath, Game.ExecutableFilename));
         }
 
         /// <summary>

@@ -391,6 +391,7 @@ namespace Dratavo.FenlaLia.Common
             catch (Exception e)
             {
                 Logger.Log("CGameInstanceDatabase - ProcessQueue Failed! Details: {0}", ELogLevel.ERROR, e.CompleteDetails());
+                _isChecking = false;
             }
         }
 
@@ -466,6 +467,7 @@ namespace Dratavo.FenlaLia.Common
             catch (Exception e2)
             {
                 Logger.Log("CGameInstanceDatabase - ProcessQueue Failed! Details: {0}", ELogLevel.ERROR, e2.CompleteDetails());
+                _isChecking = false;
             }
         }
     }

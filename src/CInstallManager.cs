@@ -149,6 +149,13 @@ namespace Dratavo.FenlaLia.Common
         }
         private void ShutdownTasks()
         {
+            // The queue is bound to the UI, so it is walked and cleared on the main thread.
+            if (!CUtility.MainDispatcher.CheckAccess())
+            {
+                CUtility.MainDispatcher.Invoke(DispatcherPriority.Background, (Action)ShutdownTasks);
+                return;
+            }
+
             try
             {
                 foreach (CInstallTask task in _installQueue)

@@ -364,7 +364,8 @@ namespace Dratavo.FenlaLia.Common {
 			}
 			catch (Exception ex) {
 				Logger.Log("Addon Install - Download Failure! Details: {0}", ELogLevel.Error, ex.CompleteDetails());
-				try { _webClient.CancelAsync(); }
+				// A busy client reports the cancel through its completed event; an idle one never started.
+				try { if (_webClient.IsBusy) _webClient.CancelAsync(); else this.OnDownloadComplete(false); }
 				catch { this.OnDownloadComplete(false); }
 			}
 		}

@@ -906,9 +906,9 @@ namespace Dratavo.FenlaLia.Common
                 if (_installState != value)
                 {
                     bool noIsInstallingUpdate = false;
-                    // IsInstalling is notified only when leaving None or Installed, or entering
-                    // Update or Installed.
-                    if (_installState == EInstallState.None || _installState == EInstallState.Installed || value == EInstallState.Update || value == EInstallState.Installed)
+                    // IsInstalling is notified when leaving None or Installed, or entering
+                    // None, Update or Installed.
+                    if (_installState == EInstallState.None || _installState == EInstallState.Installed || value == EInstallState.None || value == EInstallState.Update || value == EInstallState.Installed)
                     {
                         noIsInstallingUpdate = true;
                     }

@@ -36,7 +36,7 @@ namespace Dratavo.FenlaLia.Common
 		public static string GetNewsletterSignupUrl()
 		{
 			// Redirect for newsletter sign up
-			string signupUrlFormat = "http://auth.portal.example/NetworkService.asmx/setSession?sessionID={0}&redirectUrl={1}";
+			string signupUrlFormat = "https://auth.portal.example/NetworkService.asmx/setSession?sessionID={0}&redirectUrl={1}";
 			return signupUrlFormat.FormatWith(CServiceProxy.Instance.SessionID, ClientResources.Url_NewsletterSignup);
 		}
 
@@ -46,7 +46,7 @@ namespace Dratavo.FenlaLia.Common
 		public static string GetPremiumSignupUrl()
 		{
 			// Redirect for Premium Signup
-			string signupUrlFormat = "http://auth.portal.example/NetworkService.asmx/setSession?sessionID={0}&redirectUrl={1}";
+			string signupUrlFormat = "https://auth.portal.example/NetworkService.asmx/setSession?sessionID={0}&redirectUrl={1}";
 			return signupUrlFormat.FormatWith(CServiceProxy.Instance.SessionID, ClientResources.Url_PremiumSignup);
 		}
 
@@ -56,7 +56,7 @@ namespace Dratavo.FenlaLia.Common
 		public static string GetClientSupportUrl()
 		{
 			// Redirect for client support
-			string signupUrlFormat = "http://auth.portal.example/NetworkService.asmx/setSession?sessionID={0}&redirectUrl={1}";
+			string signupUrlFormat = "https://auth.portal.example/NetworkService.asmx/setSession?sessionID={0}&redirectUrl={1}";
 			return signupUrlFormat.FormatWith(CServiceProxy.Instance.SessionID, ClientResources.Url_ClientSupport);
 		}
 

@@ -14,12 +14,12 @@ namespace Dratavo.FenlaLia.Common
       
 
         /// <summary>
-        /// Reads the executable at a fixed path; GetVersionInfo throws FileNotFoundException if
-        /// that file does not exist.
+        /// Reads the file version of the game's executable; GetVersionInfo throws
+        /// FileNotFoundException if that file does not exist.
         /// </summary>
-        public string GetGameVersion()
+        public string GetGameVersion(string executablePath)
         {
-            FileVersionInfo theinfo = FileVersionInfo.GetVersionInfo(@"F:\World of Warcraft\Wow.exe");
+            FileVersionInfo theinfo = FileVersionInfo.GetVersionInfo(executablePath);
             return theinfo.FileVersion;
         }
 

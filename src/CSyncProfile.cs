@@ -337,6 +337,7 @@ namespace Dratavo.FenlaLia.Common
 					if ( null == syncInstance || !syncInstance.Computers.Exists( p => p.InstanceGuid == GameInstance.Guid ) )
 					{
 						mSyncProfileID = 0;
+						syncInstance = null;
 					}
 				}
 

@@ -164,8 +164,9 @@ namespace Dratavo.FenlaLia.Common
                     break;
 
                 case PlatformID.Win32Windows:
-                    majorVersion = osInfo.Version.Major;
-                    switch (majorVersion)
+                    // 95, 98 and ME all report major version 4; the minor version tells them apart.
+                    minorVersion = osInfo.Version.Minor;
+                    switch (minorVersion)
                     {
                         case 0:
                             operatingSystem = "Windows 95";

@@ -15,8 +15,8 @@ namespace Dratavo.FenlaLia.Tests
 		private const ECompatibilityLevel CautionOrWarning = ECompatibilityLevel.Caution | ECompatibilityLevel.Warning;
 
 		/// <summary>
-		/// A running ESET process (a process-started entry) is named once, thanks to the alert history, and again
-		/// every time when all entries are asked for.
+		/// A running ESET process (a process-started entry) is named once, thanks to the alert history (then there
+		/// is nothing to warn about), and again every time when all entries are asked for.
 		/// </summary>
 		[Fact]
 		public void RunningIncompatibleProcessIsNamedOnce()
@@ -28,7 +28,7 @@ namespace Dratavo.FenlaLia.Tests
 			{
 				Assert.Contains("ESET NOD32 Antivirus", CRunningProcessHelper.GetIncompatiblityMessage(EWarningFrequency.ProcessStarted, CautionOrWarning));
 				Assert.True(Settings.Default.IncompatibilityAlertHistory.Contains("eset"));
-				Assert.DoesNotContain("ESET", CRunningProcessHelper.GetIncompatiblityMessage(EWarningFrequency.ProcessStarted, CautionOrWarning));
+				Assert.Null(CRunningProcessHelper.GetIncompatiblityMessage(EWarningFrequency.ProcessStarted, CautionOrWarning));
 				Assert.Contains("ESET NOD32 Antivirus", CRunningProcessHelper.GetIncompatiblityMessage(EWarningFrequency.All, CautionOrWarning));
 			}
 			finally

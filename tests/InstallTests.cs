@@ -41,6 +41,12 @@ namespace Dratavo.FenlaLia.Tests
 			Assert.Empty(Directory.GetDirectories(addOns));
 			Assert.Empty(instance.InstalledAddOns);
 			Assert.False(File.Exists(saved));
+
+			// Runes of Magic keeps the settings files directly in its starting folder, which has no subfolders.
+			DirectoryInfo settings = Directory.CreateDirectory(Path.Combine(Client.NewFolder("rom-settings").FullName, "settings"));
+			File.WriteAllText(Path.Combine(settings.FullName, "damagetally.lua"), "DamageTallyDB = {}");
+			Client.FeedGame(2).DeleteSavedVariables(settings.Parent.FullName, "damagetally");
+			Assert.Empty(settings.GetFiles());
 		}
 
 		/// <summary>
@@ -98,8 +104,8 @@ namespace Dratavo.FenlaLia.Tests
 		}
 
 		/// <summary>
-		/// An update whose link the file host refuses (403) or whose package does not unzip fails and keeps the
-		/// installed files; a failed new install is taken off the list again.
+		/// An update whose link the file host refuses (403), whose address is not a valid one or whose package does
+		/// not unzip fails and keeps the installed files; a failed new install is taken off the list again.
 		/// </summary>
 		[Fact]
 		public void BrokenDownloadOrPackageFailsAndKeepsTheFiles()
@@ -108,12 +114,12 @@ namespace Dratavo.FenlaLia.Tests
 			CGameInstance instance = NewInstance("broken", "Wow.exe", 1020, 1011);
 			string toc = Path.Combine(instance.AddOnPath.FullName, "damagetally", "damagetally.toc");
 			CAddOnFile update = AddOnFile(102, 1021);
-			foreach (string url in new[] { update.DownloadURL + "?mirror=1", "http://clientupdate.example/feed/Games.zip" })
+			foreach (string url in new[] { update.DownloadURL + "?mirror=1", "damagetally-2.0.zip", "http://clientupdate.example/feed/Games.zip" })
 			{
 				CInstallTask task = Queue(instance, () => instance.UpdateAddOn(102, Copy(update, url), true, true));
 				Assert.True(Client.WaitFor(() => Idle(instance)));
 				Assert.Equal(EInstallState.Failed, task.State);
-				Assert.Equal(url.EndsWith("=1") ? "Download Failed" : "Unzipping Failed", task.StatusText);
+				Assert.Equal(url.EndsWith("Games.zip") ? "Unzipping Failed" : "Download Failed", task.StatusText);
 				Assert.Contains("1.9", File.ReadAllText(toc));
 				Assert.Equal(1020, instance.GetAddOnById(102).InstalledFile.Id);
 			}

@@ -8,7 +8,8 @@ namespace Dratavo.FenlaLia.Tests
 	public class LaunchTests
 	{
 		/// <summary>
-		/// LaunchGame runs the game's launcher from the instance's install folder.
+		/// LaunchGame runs the game's launcher from the instance's install folder; the patch check reads the
+		/// version of the instance's own executable.
 		/// </summary>
 		[Fact]
 		public void LaunchGameStartsTheLauncherInTheInstallFolder()
@@ -25,6 +26,7 @@ namespace Dratavo.FenlaLia.Tests
 			Client.OnMain(() => instance.LaunchGame());
 			Assert.True(Client.WaitFor(() => File.Exists(ran) && File.ReadAllText(ran).Length > 0, 10));
 			Assert.Equal(folder.FullName, File.ReadAllText(ran).Trim());
+			Client.OnMain(() => instance.CheckForPatch());
 		}
 	}
 }

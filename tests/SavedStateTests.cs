@@ -29,7 +29,10 @@ namespace Dratavo.FenlaLia.Tests
 				instance.PreferenceProcessFileCommands = false;
 				instance.GetAddOnById(102).Ignored = true;
 				instance.GetAddOnById(103).PreferenceReleaseType = EFileType.Beta;
+				// A lost entry saved as null is dropped by the instance's cleanup at the next start.
+				instance.InstalledAddOns.Add(null);
 				CCoreManager.SaveToDisk(true);
+				instance.InstalledAddOns.Remove(null);
 			});
 
 			CGameInstanceDatabase reloaded = new CGameInstanceDatabase();

@@ -1,3 +1,4 @@
+using System.Collections.Specialized;
 using System.IO;
 using Dratavo.ClientService.Models;
 using Dratavo.FenlaLia.Common;
@@ -11,7 +12,7 @@ namespace Dratavo.FenlaLia.Tests
 	public class SignInTests
 	{
 		/// <summary>
-		/// Logout disconnects and stops the install manager; a wrong password fails with the stand-in's status and
+		/// Logout, even from a background thread, disconnects and stops the client's parts; a wrong password fails with the stand-in's status and
 		/// saves nothing; right credentials give the session and set the client going: ONLINE, install manager
 		/// started, the instance that detection found while signed out initialized.
 		/// </summary>
@@ -23,9 +24,18 @@ namespace Dratavo.FenlaLia.Tests
 			try
 			{
 				Assert.True(Client.SignIn().IsSuccessful);
-				Client.OnMain(() => proxy.Logout());
+				Assert.StartsWith("https://", CLinkUtility.GetPremiumSignupUrl());
+
+				// A disconnect fires on a background thread; the install queue the UI binds to still changes on the main one.
+				bool queueChangedOffMain = false;
+				NotifyCollectionChangedEventHandler onChanged = (s, e) => queueChangedOffMain |= !CUtility.MainDispatcher.CheckAccess();
+				CInstallManager.Instance.InstallQueue.CollectionChanged += onChanged;
+				proxy.Logout();
+				CInstallManager.Instance.InstallQueue.CollectionChanged -= onChanged;
+				Assert.False(queueChangedOffMain);
 				Assert.False(proxy.IsConnected);
 				Assert.False(CInstallManager.Instance.Started);
+				Assert.False(CStartupManager._isAlive);
 				Assert.Equal(EClientState.LOCAL, CCoreManager.State);
 
 				Registry.SetValue(@"HKEY_CURRENT_USER\" + GameDetectionTests.RomKey, "RootDir", folder.FullName);

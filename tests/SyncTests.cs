@@ -16,7 +16,7 @@ namespace Dratavo.FenlaLia.Tests
 		/// A premium user's instance creates a group with a snapshot of its add-ons; a copy of that install (same
 		/// instance Guid) joins it after one retry with a new Guid and takes the snapshot: the missing add-on is
 		/// installed, the differing file updated, the add-on the group lacks auto-deleted. Changes made while
-		/// ready are sent as transactions; both instances then leave the group.
+		/// ready are sent as transactions; both instances then leave the group, the first while the group still lists the other.
 		/// </summary>
 		[Fact]
 		public void PremiumInstancesShareAGroupThroughSnapshotAndTransactions()
@@ -55,9 +55,10 @@ namespace Dratavo.FenlaLia.Tests
 				Assert.Empty(b.SyncProfile.Transactions);
 				Assert.Equal(new[] { "101:1011", "102:1020", "105:1051" }, Group(id));
 
+				Assert.Equal(EServiceResponseStatus.Success, Client.OnMain(() => a.SyncProfile.RemoveGroup(CSyncManager.Instance.ComputerID, a.Guid)).Status);
+				Assert.False(a.SyncProfile.IsConfigured);
 				Assert.Equal(EServiceResponseStatus.Success, Client.OnMain(() => b.SyncProfile.LeaveGroup()).Status);
 				Assert.False(b.SyncProfile.IsConfigured);
-				Assert.Equal(EServiceResponseStatus.Success, Client.OnMain(() => a.SyncProfile.RemoveGroup(CSyncManager.Instance.ComputerID, a.Guid)).Status);
 				Assert.Null(CSyncManager.Instance.GetSyncedGameInstance(id));
 				Assert.False(a.SyncProfile.IsReady);
 			}

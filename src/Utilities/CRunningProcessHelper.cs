@@ -205,7 +205,8 @@ namespace Dratavo.FenlaLia.Common.Utilities
                 // add the message
                 message += process.Message + Environment.NewLine + Environment.NewLine;
             }
-            return message;
+            // Every match may already be in the alert history; that too is nothing to warn about.
+            return message.Length == 0 ? null : message;
         }
     }
 }
