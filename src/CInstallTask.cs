@@ -496,10 +496,14 @@ namespace Dratavo.FenlaLia.Common {
 				catch {
 				}
 			}
-			this.OnDownloadComplete(isResponseValid && (e.Error == null));
+			this.OnDownloadComplete(isResponseValid && (e.Error == null) && !e.Cancelled);
 		}
 
 		private void WebClient_DownloadProgressChanged(object sender, DownloadProgressChangedEventArgs e) {
+			// Progress and completion are both posted to the thread pool, so a report can arrive after the
+			// download has finished; it must not put the task back into Downloading.
+			if (this.State != EInstallState.StartingDownload && this.State != EInstallState.Downloading)
+				return;
 			if (this.FileSize.Length == 0) {
 				this.FileSize = e.TotalBytesToReceive.ToFriendlyByteSize();
 			}
