@@ -44,7 +44,8 @@ namespace Dratavo.FenlaLia.Common
 				}
 
 				// Remove any non-installed addons
-				this.AddOns.RemoveAll(p => !installedAddonIDs.Contains(p.Id));
+				lock (_collectionLock)
+					this.AddOns.RemoveAll(p => !installedAddonIDs.Contains(p.Id));
 
 				// We're set minimum datetime here because the client service returns a cached result on its end
 				// This could cause us to serve old cache up to 2 hours when a game instance is added or when new add-ons are installed

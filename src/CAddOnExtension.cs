@@ -40,8 +40,8 @@ namespace Dratavo.FenlaLia.Common
                 if (alternatePreference && latestFile.AlternateFileId != 0)
                 {
                     // Check if the alternate version is available
-                    CAddOnFile alternateFile = addon.LatestFiles.FirstOrDefault(p => p.Id == latestFile.AlternateFileId);
-                    if (alternateFile != null)
+                    CAddOnFile alternateFile = addon.LatestFiles.FirstOrDefault(p => p != null && p.Id == latestFile.AlternateFileId);
+                    if (alternateFile != null && alternateFile.IsAvailable)
                     {
                         latestFile = alternateFile;
                     }

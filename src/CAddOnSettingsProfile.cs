@@ -190,6 +190,10 @@ namespace Dratavo.FenlaLia.Common
             {
                 return ERestoreBackupResult.WebClientException;
             }
+            finally
+            {
+                webClient.Dispose();
+            }
 
             // Runs only after a successful download. Extraction exceptions are not caught here and
             // reach the caller.

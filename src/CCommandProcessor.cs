@@ -189,6 +189,7 @@ namespace Dratavo.FenlaLia.Common
             try
             {
                 Dratavo.Net.WebClientWithTimeout client = (Dratavo.Net.WebClientWithTimeout)sender;
+                client.Dispose();
                 if (e.Cancelled)
                 {
                     Logger.Log("CommandProcessor: Download cancelled for CCIP file at: {0}", ELogLevel.Error, client.BaseAddress);
@@ -205,7 +206,6 @@ namespace Dratavo.FenlaLia.Common
                     return;
                 }
 
-                client.Dispose();
                 string fullFilename = (string)e.UserState;
                 bool fileExist = File.Exists(fullFilename);
 

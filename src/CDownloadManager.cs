@@ -110,6 +110,7 @@ namespace Dratavo.FenlaLia.Common {
 					_taskCount = value;
 
 					OnPropertyChanged("TaskCount");
+					OnPropertyChanged("IsIdle");
 				}
 			}
 		}

@@ -63,10 +63,12 @@ namespace Dratavo.FenlaLia.Common
 		/// <summary>
 		/// Lazily yields settings files from every folder under the starting folder that matches
 		/// the folder filter. Unless includeAllFiles is set, files at or above the configured
-		/// maximum backup size are left out.
+		/// maximum backup size are left out. A game without a starting folder has none.
 		/// </summary>
 		public static IEnumerable<FileInfo> GetAllSettingsFiles(this CGame game, string rootPath, bool includeAllFiles)
 		{
+			if (game.AddOnSettingsStartingFolder == null)
+				yield break;
 			var settingsDir = new DirectoryInfo(Path.Combine(rootPath, game.AddOnSettingsStartingFolder));
 			if (settingsDir.Exists)
 			{

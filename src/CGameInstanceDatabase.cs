@@ -161,7 +161,7 @@ namespace Dratavo.FenlaLia.Common
                 if (file == null)
                 {
                     Logger.Log("CGameInstanceDtabase - InstallPackage - Failed to get file!", ELogLevel.ERROR);
-                    return;
+                    continue;
                 }
 
                 // An add-on that is already installed is updated in place instead of installed a

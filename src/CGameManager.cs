@@ -208,8 +208,7 @@ namespace Dratavo.FenlaLia.Common
 				}
 
 				instance = ProcessGamePath(game, path);
-				// A null result here means the path matched an existing instance, and the loop
-				// moves on to the next game.
+				// A moved install comes back as its existing instance, now pointed at the path.
 				if (instance != null) {
 					CGameInstanceDatabase.Instance.InitializeInstances();
 					instance.CheckForUpdates();
@@ -502,9 +501,7 @@ namespace Dratavo.FenlaLia.Common
 				existingInstance.IsValid = true;
 			}
 
-			// Null also for a known install, so callers cannot tell "already known" from "not a
-			// game".
-			return null;
+			return existingInstance;
 		}
 
 		public static string GetMetaFilePath(string installPath)

@@ -124,12 +124,12 @@ namespace Dratavo.FenlaLia.Common
         /// </summary>
         public void Start()
         {
-            // Start only sets the flag; nothing is picked up until the next QueueInstall,
-            // completion or ThreadLimit change calls ProcessQueue.
             if (Started)
                 return;
 
             Started = true;
+            // Installs queued while stopped begin now.
+            ProcessQueue();
         }
 
         /// <summary>
@@ -163,13 +163,12 @@ namespace Dratavo.FenlaLia.Common
                     task.Shutdown();
                     task.Dispose();
                 }
-                // Any exception while stopping a task skips this Clear, leaving the remaining
-                // tasks in the queue.
-                _installQueue.Clear();
             }
             catch
             {
             }
+            // Cleared even when stopping a task throws, so no stale task stays queued.
+            _installQueue.Clear();
         }
 
         #endregion

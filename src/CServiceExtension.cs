@@ -6,13 +6,15 @@ namespace Dratavo.FenlaLia.Common
     public static class CServiceExtension
     {
         /// <summary>
-        /// Does nothing unless the channel is Opened. Communication and timeout errors from Close
-        /// are swallowed, and other errors are rethrown.
+        /// Aborts a Faulted channel and otherwise does nothing unless the channel is Opened.
+        /// Communication and timeout errors from Close are swallowed, and other errors are rethrown.
         /// </summary>
         public static void CloseConnection(this ICommunicationObject myServiceClient)
         {
             if (myServiceClient.State != CommunicationState.Opened)
             {
+                if (myServiceClient.State == CommunicationState.Faulted)
+                    myServiceClient.Abort();
                 return;
             }
 

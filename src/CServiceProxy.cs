@@ -737,6 +737,7 @@ namespace Dratavo.FenlaLia.Common
 			}
 			if (_serviceClient.State != CommunicationState.Opened)
 			{
+				_serviceClient.Abort();
 				_serviceClient = null;
 				IsConnected = false;
 				return;

@@ -48,11 +48,8 @@ namespace Dratavo.FenlaLia.Common
                     UpdateCache(true);
 
                 // Callers always get a list back; an empty one stands for no sync data, not an
-                // error.
-                if (mSyncedGameInstances == null)
-                    mSyncedGameInstances = new List<CSyncedGameInstance>();
-
-                return mSyncedGameInstances;
+                // error, and is not kept, so the next read asks the service again.
+                return mSyncedGameInstances ?? new List<CSyncedGameInstance>();
             }
         }
         public void ResetCache()

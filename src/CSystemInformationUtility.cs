@@ -52,7 +52,7 @@ namespace Dratavo.FenlaLia.Common
                 {
                     if (!settingsToAvoid.Contains(val.Name))
                     {
-                        setList.Add(val.Name + ": " + val.PropertyValue.ToString());
+                        setList.Add(val.Name + ": " + val.PropertyValue);
                         setList.Sort();
                     }
                 }

@@ -2,6 +2,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Text;
+using Dratavo.AddOns;
 using Dratavo.FenlaLia.Common;
 using Dratavo.FenlaLia.Enumerations;
 using Dratavo.MurmurHash;
@@ -44,7 +45,8 @@ namespace Dratavo.FenlaLia.Tests
 
 		/// <summary>
 		/// A profile in no group restores nothing, a group without a backup gives WebClientException, and a zip
-		/// entry escaping the settings folder is skipped while the others are extracted.
+		/// entry escaping the settings folder is skipped while the others are extracted. A game without a settings
+		/// folder has no settings files.
 		/// </summary>
 		[Fact]
 		public void RestoreNeedsAGroupAndABackupAndSkipsEntriesOutsideTheSettingsFolder()
@@ -63,6 +65,7 @@ namespace Dratavo.FenlaLia.Tests
 				Assert.True(File.Exists(Path.Combine(a.InstallPath, "wtf", "account", SavedVariables)));
 				Assert.False(File.Exists(Path.Combine(a.InstallPath, "escaped.lua")) || File.Exists(Path.Combine(a.InstallPath, "wtf", "escaped.lua")));
 				Client.OnMain(() => a.SyncProfile.LeaveGroup());
+				Assert.Empty(new CGame().GetAllSettingsFiles(a.InstallPath, true));
 			}
 			finally
 			{

@@ -15,7 +15,7 @@ namespace Dratavo.FenlaLia.Tests
 		/// <summary>
 		/// The folder named by a game's registry hint and the one at its file-path hint become instances named after
 		/// the game, the second "&lt;Name&gt; 2"-style, each with its .fenlalia GUID file; when the first is moved and
-		/// found again it keeps its instance through the GUID.
+		/// found again it keeps its instance through the GUID, which adding the moved folder answers.
 		/// </summary>
 		[Fact]
 		public void HintedFoldersBecomeInstancesAndAMovedOneKeepsItsInstance()
@@ -41,7 +41,9 @@ namespace Dratavo.FenlaLia.Tests
 				byRegistry.MoveTo(moved);
 				CGameInstanceDatabase.Instance.InitializeInstances();
 				Assert.False(first.IsValid);
-				Assert.Equal(EAddGameInstanceStatus.Success, Client.OnMain(() => CGameManager.Instance.AddGameFromFilePath(moved)).Status);
+				CAddGameInstanceResult added = Client.OnMain(() => CGameManager.Instance.AddGameFromFilePath(moved));
+				Assert.Equal(EAddGameInstanceStatus.Success, added.Status);
+				Assert.Same(first, added.Instance);
 				Assert.Same(first, Find(new DirectoryInfo(moved)));
 				Assert.True(first.IsValid);
 				Assert.Single(CGameInstanceDatabase.Instance.GamesInstances, p => p.InstallPath == moved);

@@ -88,7 +88,8 @@ namespace Dratavo.FenlaLia.Tests
 			string path = Path.Combine(Client.NewFolder("process").FullName, name);
 			File.Copy("/bin/sleep", path);
 			Process process = Process.Start(path, "120");
-			Thread.Sleep(200);
+			// Until it has exec'd, the child still goes by the test host's name.
+			Assert.True(Client.WaitFor(() => Process.GetProcessesByName(name).Length > 0, 10));
 			return process;
 		}
 	}

@@ -141,6 +141,8 @@ namespace Dratavo.FenlaLia.Tests
 				{
 					Assert.True(Client.SignIn().IsSuccessful);
 				}
+				// What the free user read is not kept: the premium user's groups come from the service.
+				Assert.Contains(CSyncManager.Instance.SyncedGameInstances, p => p.InstanceID == id);
 				Assert.Equal(new[] { "101:1011" }, Group(id));
 				Client.OnMain(() => a.SyncProfile.LeaveGroup());
 			}
