@@ -162,11 +162,18 @@ namespace Dratavo.FenlaLia.Common.Utilities
                         }
 
                         // Parse the process to determine if it is a match
-                        if (incompatibleProcess.IsMatch(process))
+                        try
                         {
-                            // Returns the shared entries, not copies, so callers must not change
-                            // them.
-                            incompatibleProcesses.Add(incompatibleProcess);
+                            if (incompatibleProcess.IsMatch(process))
+                            {
+                                // Returns the shared entries, not copies, so callers must not change
+                                // them.
+                                incompatibleProcesses.Add(incompatibleProcess);
+                            }
+                        }
+                        catch (InvalidOperationException)
+                        {
+                            // A process that exited while the list is walked has no name; only it is skipped.
                         }
                     }
                 }
