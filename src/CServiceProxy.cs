@@ -38,6 +38,7 @@ namespace Dratavo.FenlaLia.Common
 		#endregion
 
 		private object _shutdownLock = new object();
+		private object _callLock = new object();
 
 		/// <summary>
 		/// Creates the CServiceProxy
@@ -312,7 +313,10 @@ namespace Dratavo.FenlaLia.Common
 
 				try
 				{
-					val = call(Client);
+					// The one client is shared by every thread, and Mono's client fills its table of
+					// serializers on an operation's first use without a lock: calls go one at a time.
+					lock (_callLock)
+						val = call(Client);
 				}
 
 				catch (FaultException ex)
