@@ -46,8 +46,9 @@ namespace Dratavo.FenlaLia.Tests
 			try
 			{
 				CInstalledAddOn installed = new CInstalledAddOn(AddOn.Id, Release, instance.Id) { ParentAddOn = AddOn };
-				instance.InstalledAddOns.AddSafely(installed);
+				// Read first, before a scan finishing elsewhere can read (and compute) the latest file at the same time.
 				Assert.False(installed.HasUpdate);
+				instance.InstalledAddOns.AddSafely(installed);
 
 				instance.PreferenceReleaseType = EFileType.Beta;
 				instance.ResetReleasePreference();
