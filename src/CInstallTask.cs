@@ -365,8 +365,9 @@ namespace Dratavo.FenlaLia.Common {
 			catch (Exception ex) {
 				Logger.Log("Addon Install - Download Failure! Details: {0}", ELogLevel.Error, ex.CompleteDetails());
 				// A busy client reports the cancel through its completed event; an idle one never started.
-				try { if (_webClient.IsBusy) _webClient.CancelAsync(); else this.OnDownloadComplete(false); }
-				catch { this.OnDownloadComplete(false); }
+				try { if (_webClient.IsBusy) { _webClient.CancelAsync(); return; } }
+				catch { }
+				this.OnDownloadComplete(false);
 			}
 		}
 

@@ -12,9 +12,9 @@ namespace Dratavo.FenlaLia.Tests
 	public class SignInTests
 	{
 		/// <summary>
-		/// Logout, even from a background thread, disconnects and stops the client's parts; a wrong password fails with the stand-in's status and
-		/// saves nothing; right credentials give the session and set the client going: ONLINE, install manager
-		/// started, the instance that detection found while signed out initialized.
+		/// Logout, even from a background thread, disconnects and stops the client's parts; a wrong password fails
+		/// with the stand-in's status and saves nothing; right credentials give the session and set the client going:
+		/// ONLINE, install manager started, the instance that detection found while signed out initialized.
 		/// </summary>
 		[Fact]
 		public void SignInGoesOnlineWrongPasswordFailsAndLogoutStopsTheInstallManager()

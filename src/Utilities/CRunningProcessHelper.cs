@@ -174,6 +174,7 @@ namespace Dratavo.FenlaLia.Common.Utilities
                         catch (InvalidOperationException)
                         {
                             // A process that exited while the list is walked has no name; only it is skipped.
+                            break;
                         }
                     }
                 }
