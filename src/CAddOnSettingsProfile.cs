@@ -96,7 +96,7 @@ namespace Dratavo.FenlaLia.Common
             {
                 if (mGameInstance == null)
                 {
-                    mGameInstance = BaseSingleton<CGameInstanceDatabase>.Instance.GetGameInstance(mGameInstanceID);
+                    mGameInstance = CGameInstanceDatabase.Instance.GetGameInstance(mGameInstanceID);
                 }
 
                 return mGameInstance;
@@ -109,7 +109,7 @@ namespace Dratavo.FenlaLia.Common
             {
                 if (mSyncedGameInstance == null)
                 {
-                    mSyncedGameInstance = BaseSingleton<CSyncManager>.Instance.GetSyncedGameInstance(mSyncProfileID);
+                    mSyncedGameInstance = CSyncManager.Instance.GetSyncedGameInstance(mSyncProfileID);
                 }
 
                 return mSyncedGameInstance;
@@ -166,7 +166,7 @@ namespace Dratavo.FenlaLia.Common
 
             // Refreshes the sync cache first, so the comparison below sees the server's latest
             // fingerprint rather than a stale one.
-            BaseSingleton<CSyncManager>.Instance.UpdateCache(false);
+            CSyncManager.Instance.UpdateCache(false);
 
             // This hashes the local files, not the server copy. Equal hashes mean the disk already
             // matches the last backup.
@@ -176,7 +176,7 @@ namespace Dratavo.FenlaLia.Common
                 return ERestoreBackupResult.AlreadyRestored;
             }
 
-            String backupUrl = CClientServiceConstants.GetStaticUrl("backup/{0}/{1}.zip").FormatWith(BaseSingleton<CServiceProxy>.Instance.UserID, mSyncProfileID);
+            String backupUrl = CClientServiceConstants.GetStaticUrl("backup/{0}/{1}.zip").FormatWith(CServiceProxy.Instance.UserID, mSyncProfileID);
             // A unique temp name, so repeated restores never collide on the download file.
             String downloadFile = Path.Combine(CUtility.TempPath, CUtility.UniqueNumber.ToString()) + ".zip";
 
@@ -365,7 +365,7 @@ namespace Dratavo.FenlaLia.Common
                 {
                     // The screen size is sent along with the upload and recorded locally on
                     // success.
-                    BaseSingleton<CServiceProxy>.Instance.SaveBackup(fingerprint, mSyncProfileID, (int)SystemParameters.PrimaryScreenHeight, (int)SystemParameters.PrimaryScreenWidth, backupStream);
+                    CServiceProxy.Instance.SaveBackup(fingerprint, mSyncProfileID, (int)SystemParameters.PrimaryScreenHeight, (int)SystemParameters.PrimaryScreenWidth, backupStream);
                 }
                 catch (Exception ex)
                 {
@@ -377,8 +377,8 @@ namespace Dratavo.FenlaLia.Common
                     backupStream.Close();
                 }
 
-                BaseSingleton<CSyncManager>.Instance.UpdateCache(true);
-                CSyncedGameInstance syncedGameInstance = BaseSingleton<CSyncManager>.Instance.GetSyncedGameInstance(mSyncProfileID);
+                CSyncManager.Instance.UpdateCache(true);
+                CSyncedGameInstance syncedGameInstance = CSyncManager.Instance.GetSyncedGameInstance(mSyncProfileID);
                 // The upload returned without an error, but the save counts only once the
                 // refreshed server state shows this fingerprint.
                 if (syncedGameInstance.LastBackupFingerprint != fingerprint)

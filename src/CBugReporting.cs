@@ -106,7 +106,7 @@ namespace Dratavo.FenlaLia.Common
 			System.Collections.Generic.List<CGameInstance> instances;
 			try
 			{
-				instances = BaseSingleton<CGameInstanceDatabase>.Instance.GamesInstances.ToList();
+				instances = CGameInstanceDatabase.Instance.GamesInstances.ToList();
 			}
 			catch
 			{
@@ -208,7 +208,7 @@ namespace Dratavo.FenlaLia.Common
 				"&type=" + report.CurseforgeTicketType.GetEnumDescription() +
 				"&status=n" +
 				"&priority=" + report.Priority.GetEnumDescription() +
-				"&user_id=" + BaseSingleton<CServiceProxy>.Instance.UserID +
+				"&user_id=" + CServiceProxy.Instance.UserID +
 				"&user_key=" + CClientLogin.GetCurseforgeKey();
 
 			HttpWebRequest request = CHttpUtility.GetHttpWebRequest(url);
@@ -254,7 +254,7 @@ namespace Dratavo.FenlaLia.Common
 			ticket.ClientVersion = CUtility.ApplicationVersion.ToString();
 			ticket.Description = report.GetUserDetails();
 			ticket.PrivateData = report.GetPrivateDetails();
-			ticket.UserID = BaseSingleton<CServiceProxy>.Instance.UserID;
+			ticket.UserID = CServiceProxy.Instance.UserID;
 			ticket.UsernameOrEmail = report.UsernameOrEmail;
 			ticket.Name = report.Title;
 			ticket.StackTraceHashCode = (Int32)report.StackTraceHash;

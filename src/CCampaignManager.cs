@@ -74,7 +74,7 @@ namespace Dratavo.FenlaLia.Common
 			_isBusy = true;
 			try
 			{
-				CCampaign camp = BaseSingleton<CServiceProxy>.Instance.TryCall(svc => svc.GetActiveCampaign());
+				CCampaign camp = CServiceProxy.Instance.TryCall(svc => svc.GetActiveCampaign());
 				// A null result clears the campaign and puts the user's own theme back.
 				ActiveCampaign = camp;
 			}

@@ -117,7 +117,7 @@ namespace Dratavo.FenlaLia.Common
 				lock (_categoryListLock)
 				{
 					_categoryList.Clear();
-					foreach (CGame game in BaseSingleton<CGameDatabase>.Instance.Games)
+					foreach (CGame game in CGameDatabase.Instance.Games)
 					{
 						// Add throws when two games share an ID, and the whole build then fails.
 						_categoryList.Add(game.ID, GetCategoryList(game.ID));

@@ -35,7 +35,7 @@ namespace Dratavo.FenlaLia.Common
 
         public static string GetCurseforgeKey()
         {
-            string userKey = _curseforgeKey + "-" + BaseSingleton<CServiceProxy>.Instance.UserID;
+            string userKey = _curseforgeKey + "-" + CServiceProxy.Instance.UserID;
             byte[] data = System.Text.Encoding.ASCII.GetBytes(userKey);
             SHA1Managed sha = new SHA1Managed();
             byte[] hash = sha.ComputeHash(data);

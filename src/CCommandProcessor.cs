@@ -84,7 +84,7 @@ namespace Dratavo.FenlaLia.Common
 
         private static void ProcessAddonUpdateCheckCommand()
         {
-            BaseSingleton<CGameInstanceDatabase>.Instance.CheckForUpdates();
+            CGameInstanceDatabase.Instance.CheckForUpdates();
         }
 
         private static void ProcessLaunchCommand(string command)
@@ -172,7 +172,7 @@ namespace Dratavo.FenlaLia.Common
                     if(element.Attributes["file"] != null)
                         fileID = int.Parse(element.Attributes["file"].Value);
 
-                    BaseSingleton<CGameInstanceDatabase>.Instance.InstallPackageFromCommand(projectID, fileID);
+                    CGameInstanceDatabase.Instance.InstallPackageFromCommand(projectID, fileID);
                 }
             }
             catch (Exception ex)

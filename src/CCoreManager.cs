@@ -37,8 +37,8 @@ namespace Dratavo.FenlaLia.Common
             CMemoryManagement.Start();
             CUsageProfileManager.Initialize();
 
-            BaseSingleton<CServiceProxy>.Instance.ServiceConnected += Instance_ServiceConnected;
-            BaseSingleton<CServiceProxy>.Instance.ServiceDisconnected += CServiceProxy_ServiceDisconnected;
+            CServiceProxy.Instance.ServiceConnected += Instance_ServiceConnected;
+            CServiceProxy.Instance.ServiceDisconnected += CServiceProxy_ServiceDisconnected;
 
             IsInitialized = true;
             return IsInitialized;
@@ -50,7 +50,7 @@ namespace Dratavo.FenlaLia.Common
         /// </summary>
         private static void Instance_ServiceConnected(object sender, EventArgs e)
         {
-            BaseSingleton<CGameInstanceDatabase>.Instance.InitializeInstances();
+            CGameInstanceDatabase.Instance.InitializeInstances();
             CInstallManager.Instance.Start();
             CHardwareProfileManager.CollectHardwareReport();
             ChangeState((EClientState.ONLINE));
@@ -73,12 +73,12 @@ namespace Dratavo.FenlaLia.Common
             {
                 // The add-on database is written only when the app is exiting.
                 if (appIsExiting)
-                    BaseSingleton<CAddOnDatabase>.Instance.SaveToDisk();
+                    CAddOnDatabase.Instance.SaveToDisk();
 
-                BaseSingleton<CGameInstanceDatabase>.Instance.SaveToDisk();
-                BaseSingleton<CCategoryDatabase>.Instance.SaveToDisk();
-                BaseSingleton<CGameDatabase>.Instance.SaveToDisk();
-                BaseSingleton<CNotificationDatabase>.Instance.SaveToDisk();
+                CGameInstanceDatabase.Instance.SaveToDisk();
+                CCategoryDatabase.Instance.SaveToDisk();
+                CGameDatabase.Instance.SaveToDisk();
+                CNotificationDatabase.Instance.SaveToDisk();
             }
         }
 
@@ -90,9 +90,9 @@ namespace Dratavo.FenlaLia.Common
             if (appExiting || wasOnline)
             {
                 CStartupManager.Shutdown();
-                BaseSingleton<CGameInstanceDatabase>.Instance.Shutdown();
+                CGameInstanceDatabase.Instance.Shutdown();
                 CInstallManager.Instance.Shutdown();
-                BaseSingleton<CServiceProxy>.Instance.Shutdown();
+                CServiceProxy.Instance.Shutdown();
 
                 if (appExiting)
                 {
@@ -103,7 +103,7 @@ namespace Dratavo.FenlaLia.Common
             }
 
             // The sync cache is reset on every shutdown, whether the app is exiting or not.
-            BaseSingleton<CSyncManager>.Instance.ResetCache();
+            CSyncManager.Instance.ResetCache();
         }
     }
 }

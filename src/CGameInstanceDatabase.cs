@@ -52,7 +52,7 @@ namespace Dratavo.FenlaLia.Common
             base.Initialize();
 
             cleanupInstances();
-            BaseSingleton<CGameManager>.Instance.DetectGames(false);
+            CGameManager.Instance.DetectGames(false);
             try
             {
                 // A file system failure is logged and not rethrown, so initialization still
@@ -129,12 +129,12 @@ namespace Dratavo.FenlaLia.Common
         /// </summary>
         public void InstallPackageFromCommand(int addOnId, int? fileId)
         {
-            CAddOn addon = BaseSingleton<CAddOnDatabase>.Instance.GetAddOnById(addOnId);
+            CAddOn addon = CAddOnDatabase.Instance.GetAddOnById(addOnId);
 
             if (addon == null)
-                BaseSingleton<CAddOnDatabase>.Instance.UpdateCache(addOnId, false);
+                CAddOnDatabase.Instance.UpdateCache(addOnId, false);
 
-            addon = BaseSingleton<CAddOnDatabase>.Instance.GetAddOnById(addOnId);
+            addon = CAddOnDatabase.Instance.GetAddOnById(addOnId);
             if (addon == null)
             {
                 Logger.Log("CGameInstanceDatabase - InstallPackage - Failed to get addon!", ELogLevel.ERROR);
@@ -147,14 +147,14 @@ namespace Dratavo.FenlaLia.Common
                 PackageInstalling(null, null);
 
             //Get all instances that match supported game flavors
-            List<CGameInstance> instances = BaseSingleton<CGameInstanceDatabase>.Instance.EnabledGamesInstances.Where(p => p != null && p.GameTypeId == gameID && p.PreferenceProcessFileCommands).ToList();
+            List<CGameInstance> instances = CGameInstanceDatabase.Instance.EnabledGamesInstances.Where(p => p != null && p.GameTypeId == gameID && p.PreferenceProcessFileCommands).ToList();
             foreach (CGameInstance instance in instances)
             {
                 CAddOnFile file = null;
                 // A fileId of null, zero or below means the latest file matching each instance's
                 // release type and alternate-file preferences.
                 if (fileId.HasValue && fileId > 0)
-                    file = BaseSingleton<CAddOnDatabase>.Instance.GetAddOnFileById(addOnId, fileId.Value);
+                    file = CAddOnDatabase.Instance.GetAddOnFileById(addOnId, fileId.Value);
                 else
                     file = addon.GetLatestFile(instance.PreferenceReleaseType, instance.PreferenceAlternateFile, true);
 
@@ -226,7 +226,7 @@ namespace Dratavo.FenlaLia.Common
 
             foreach (CGameInstance instance in GamesInstances)
             {
-                if (instance.Id == 0 || BaseSingleton<CGameDatabase>.Instance.GetById(instance.GameTypeId) == null)
+                if (instance.Id == 0 || CGameDatabase.Instance.GetById(instance.GameTypeId) == null)
                     bad_instances.Add(instance);
             }
 
@@ -378,7 +378,7 @@ namespace Dratavo.FenlaLia.Common
         {
             // A check already running, local mode, or no service connection makes this call do
             // nothing.
-            if (_isChecking || CCoreManager.State == EClientState.LOCAL || !BaseSingleton<CServiceProxy>.Instance.IsConnected) return;
+            if (_isChecking || CCoreManager.State == EClientState.LOCAL || !CServiceProxy.Instance.IsConnected) return;
 
             _isChecking = true;
             foreach (CGameInstance gameInstance in EnabledGamesInstances)

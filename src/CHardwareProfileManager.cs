@@ -63,7 +63,7 @@ namespace Dratavo.FenlaLia.Common
                 {
                     // Skip the service call when the client is shutting down.
                     if(CCoreManager.State == Dratavo.FenlaLia.Enumerations.EClientState.Shutdown) return;
-                    BaseSingleton<CServiceProxy>.Instance.TryCall(svc => svc.SaveHardwareProfile(report));
+                    CServiceProxy.Instance.TryCall(svc => svc.SaveHardwareProfile(report));
                 }
                 catch(Exception saveEx)
                 {

@@ -47,8 +47,8 @@ namespace Dratavo.FenlaLia.Common
             /*
              * Shut down when the service disconnects, start again when it connects.
              */
-            BaseSingleton<CServiceProxy>.Instance.ServiceDisconnected += CServiceProxy_ServiceDisconnected;
-            BaseSingleton<CServiceProxy>.Instance.ServiceConnected += CServiceProxy_ServiceConnected;
+            CServiceProxy.Instance.ServiceDisconnected += CServiceProxy_ServiceDisconnected;
+            CServiceProxy.Instance.ServiceConnected += CServiceProxy_ServiceConnected;
         }
 
         public event System.ComponentModel.PropertyChangedEventHandler PropertyChanged;

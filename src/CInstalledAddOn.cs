@@ -492,7 +492,7 @@ namespace Dratavo.FenlaLia.Common
                 {
                     // Resolved once by id from the add-on database and cached; a setter value
                     // replaces the cache.
-                    _parentAddon = BaseSingleton<CAddOnDatabase>.Instance.GetAddOnById(mAddOnId);
+                    _parentAddon = CAddOnDatabase.Instance.GetAddOnById(mAddOnId);
                 }
 
                 return _parentAddon;
@@ -533,7 +533,7 @@ namespace Dratavo.FenlaLia.Common
             {
                 if (_gameInstance == null)
                 {
-                    _gameInstance = BaseSingleton<CGameInstanceDatabase>.Instance.GetGameInstance(mGameInstanceId);
+                    _gameInstance = CGameInstanceDatabase.Instance.GetGameInstance(mGameInstanceId);
                 }
                 return _gameInstance;
             }
@@ -618,7 +618,7 @@ namespace Dratavo.FenlaLia.Common
             {
                 if (_primaryCategory == null)
                 {
-                    _primaryCategory = BaseSingleton<CCategoryDatabase>.Instance.GetById(PrimaryCategoryId);
+                    _primaryCategory = CCategoryDatabase.Instance.GetById(PrimaryCategoryId);
                 }
                 return _primaryCategory;
             }

@@ -175,8 +175,8 @@ namespace Dratavo.FenlaLia.Common
         {
             // Evaluation short-circuits: a later database is not initialized once an earlier one
             // fails.
-            return BaseSingleton<CGameDatabase>.Instance.Initialize() && BaseSingleton<CCategoryDatabase>.Instance.Initialize() &&
-                BaseSingleton<CNotificationDatabase>.Instance.Initialize();
+            return CGameDatabase.Instance.Initialize() && CCategoryDatabase.Instance.Initialize() &&
+                CNotificationDatabase.Instance.Initialize();
         }
 
         private static Boolean CheckCore()
@@ -186,12 +186,12 @@ namespace Dratavo.FenlaLia.Common
 
         private static Boolean CheckAddOnDatabase()
         {
-            return BaseSingleton<CAddOnDatabase>.Instance.Initialize();
+            return CAddOnDatabase.Instance.Initialize();
         }
 
         private static Boolean CheckGameInstances()
         {
-            return BaseSingleton<CGameInstanceDatabase>.Instance.Initialize();
+            return CGameInstanceDatabase.Instance.Initialize();
         }
 
         private static Boolean CheckConnection()

@@ -78,7 +78,7 @@ namespace Dratavo.FenlaLia.Common
 
             try
             {
-                var response = BaseSingleton<CServiceProxy>.Instance.TryCall(cachedCall);
+                var response = CServiceProxy.Instance.TryCall(cachedCall);
 
                 // A non-success status keeps the previous list and cache date, so the next call
                 // tries again.
@@ -125,7 +125,7 @@ namespace Dratavo.FenlaLia.Common
 
             try
             {
-                result = BaseSingleton<CServiceProxy>.Instance.TryCall<CServiceResponse<CSyncedGameInstance>>(delegate(CClientServiceClient svc)
+                result = CServiceProxy.Instance.TryCall<CServiceResponse<CSyncedGameInstance>>(delegate(CClientServiceClient svc)
                 {
                     return svc.CreateSyncGroup(instanceName, gameID, computerName, instanceGUID, instanceLabel);
                 });
@@ -145,7 +145,7 @@ namespace Dratavo.FenlaLia.Common
 
             try
             {
-                result = BaseSingleton<CServiceProxy>.Instance.TryCall<CServiceResponse>(delegate(CClientServiceClient svc)
+                result = CServiceProxy.Instance.TryCall<CServiceResponse>(delegate(CClientServiceClient svc)
                 {
                     return svc.JoinSyncGroup(instanceID, computerName, instanceGUID, instanceLabel);
                 });
@@ -166,7 +166,7 @@ namespace Dratavo.FenlaLia.Common
 
                 try
                 {
-                    return BaseSingleton<CServiceProxy>.Instance.TryCall<CServiceResponse>(delegate(CClientServiceClient svc)
+                    return CServiceProxy.Instance.TryCall<CServiceResponse>(delegate(CClientServiceClient svc)
                     {
                         return svc.SaveSyncSnapshot(instanceID, syncedAddons);
                     });
@@ -183,7 +183,7 @@ namespace Dratavo.FenlaLia.Common
             try
             {
 
-                return BaseSingleton<CServiceProxy>.Instance.TryCall<CServiceResponse>(delegate(CClientServiceClient svc)
+                return CServiceProxy.Instance.TryCall<CServiceResponse>(delegate(CClientServiceClient svc)
                 {
                     return svc.SaveSyncTransactions(instanceID, transactions);
                 });
@@ -199,7 +199,7 @@ namespace Dratavo.FenlaLia.Common
         {
             try
             {
-                return BaseSingleton<CServiceProxy>.Instance.TryCall<CServiceResponse>(delegate(CClientServiceClient svc)
+                return CServiceProxy.Instance.TryCall<CServiceResponse>(delegate(CClientServiceClient svc)
                 {
                     return svc.LeaveSyncGroup(instanceID, computerID, instanceGUID);
                 });

@@ -137,7 +137,7 @@ namespace Dratavo.FenlaLia.Common
 			{
 				if ( null == _gameInstance )
 				{
-					_gameInstance = BaseSingleton< CGameInstanceDatabase >.Instance.GetGameInstance( mGameInstanceId );
+					_gameInstance = CGameInstanceDatabase.Instance.GetGameInstance( mGameInstanceId );
 				}
 				
 				return _gameInstance;
@@ -316,7 +316,7 @@ namespace Dratavo.FenlaLia.Common
 		/// </summary>
 		public List< CSyncedGameInstance > SyncedGameInstances
 		{
-			get { return BaseSingleton< CSyncManager >.Instance.GetSyncedGameInstancesByGame( GameInstance.GameTypeId ); }
+			get { return CSyncManager.Instance.GetSyncedGameInstancesByGame( GameInstance.GameTypeId ); }
 		}
 
 		/// <summary>
@@ -332,7 +332,7 @@ namespace Dratavo.FenlaLia.Common
 				// game instance, so a stale id falls through to the search below.
 				if ( mSyncProfileID > 0 )
 				{
-					syncInstance = BaseSingleton< CSyncManager >.Instance.GetSyncedGameInstance( mSyncProfileID );
+					syncInstance = CSyncManager.Instance.GetSyncedGameInstance( mSyncProfileID );
 
 					if ( null == syncInstance || !syncInstance.Computers.Exists( p => p.InstanceGuid == GameInstance.Guid ) )
 					{
@@ -346,7 +346,7 @@ namespace Dratavo.FenlaLia.Common
 					// Searches by both instance Guid and this computer's id, so a group joined by
 					// another computer with the same Guid is not taken as this one.
 					CSyncedGameInstance syncedInstance = SyncedGameInstances.FirstOrDefault(
-						p => p.Computers.Exists( c => c.InstanceGuid == GameInstance.Guid && c.ComputerID == BaseSingleton< CSyncManager >.Instance.ComputerID ) );
+						p => p.Computers.Exists( c => c.InstanceGuid == GameInstance.Guid && c.ComputerID == CSyncManager.Instance.ComputerID ) );
 					
 					if ( null != syncedInstance )
 					{
@@ -372,7 +372,7 @@ namespace Dratavo.FenlaLia.Common
 		/// <returns>The instance that was created</returns>
 		public CServiceResponse< CSyncedGameInstance > CreateGroup( String instanceName )
 		{
-			CServiceResponse< CSyncedGameInstance > instanceResponse = BaseSingleton< CSyncManager >.Instance.CreateGroup( instanceName,
+			CServiceResponse< CSyncedGameInstance > instanceResponse = CSyncManager.Instance.CreateGroup( instanceName,
 				GameInstance.GameTypeId,
 				Environment.MachineName,
 				GameInstance.Guid,
@@ -383,7 +383,7 @@ namespace Dratavo.FenlaLia.Common
 				{
 					// The cache is refreshed before the id is set and the snapshot saved, so the
 					// new group can be found by SyncedGameInstance.
-					BaseSingleton< CSyncManager >.Instance.UpdateCache( true );
+					CSyncManager.Instance.UpdateCache( true );
 					mSyncProfileID = instanceResponse.Value.InstanceID;
 					SaveSnapshot();
 					OnPropertyChanged( "SyncedGameInstance" );
@@ -411,10 +411,10 @@ namespace Dratavo.FenlaLia.Common
 		public CServiceResponse RemoveGroup( Int32 computerID, String instanceGuid )
 		{
 			// Throws if this profile is not in a group, since SyncedGameInstance is then null.
-			CServiceResponse serviceResponse = BaseSingleton< CSyncManager >.Instance.LeaveGroup( SyncedGameInstance.InstanceID, computerID, instanceGuid );
+			CServiceResponse serviceResponse = CSyncManager.Instance.LeaveGroup( SyncedGameInstance.InstanceID, computerID, instanceGuid );
 			if ( EServiceResponseStatus.Success == serviceResponse.Status )
 			{
-				BaseSingleton< CSyncManager >.Instance.UpdateCache( true );
+				CSyncManager.Instance.UpdateCache( true );
 				OnPropertyChanged( "SyncedComputers" );
 			}
 			
@@ -427,7 +427,7 @@ namespace Dratavo.FenlaLia.Common
 		/// <returns>An operational response</returns>
 		public CServiceResponse JoinGroup( Int32 instanceID, Boolean isRetry )
 		{
-			CServiceResponse serviceResponse = BaseSingleton< CSyncManager >.Instance.JoinGroup( instanceID, Environment.MachineName,
+			CServiceResponse serviceResponse = CSyncManager.Instance.JoinGroup( instanceID, Environment.MachineName,
 				GameInstance.Guid, GameInstance.Name );
 			// A name conflict gets exactly one retry with a fresh instance Guid; the isRetry flag
 			// stops endless recursion.
@@ -440,7 +440,7 @@ namespace Dratavo.FenlaLia.Common
 			{
 				try
 				{
-					BaseSingleton< CSyncManager >.Instance.UpdateCache( true );
+					CSyncManager.Instance.UpdateCache( true );
 					// ApplySnapshot runs before the id is stored, so it resolves the group through
 					// the search in SyncedGameInstance.
 					ApplySnapshot();
@@ -466,10 +466,10 @@ namespace Dratavo.FenlaLia.Common
 		/// <returns>An operational response</returns>
 		public CServiceResponse SaveSnapshot()
 		{
-			CServiceResponse operationResponse = BaseSingleton< CSyncManager >.Instance.SaveSnapshot( mSyncProfileID, GameInstance.InstalledAddOns );
+			CServiceResponse operationResponse = CSyncManager.Instance.SaveSnapshot( mSyncProfileID, GameInstance.InstalledAddOns );
 			if ( EServiceResponseStatus.Success == operationResponse.Status )
 			{
-				BaseSingleton< CSyncManager >.Instance.UpdateCache( true );
+				CSyncManager.Instance.UpdateCache( true );
 				LastSyncDate = DateTime.UtcNow;
 			}
 
@@ -505,10 +505,10 @@ namespace Dratavo.FenlaLia.Common
 			}
 
 			_isSavingTransactions = true;
-			CServiceResponse operationResponse = BaseSingleton< CSyncManager >.Instance.SaveTransactions( mSyncProfileID, currentTransactions );
+			CServiceResponse operationResponse = CSyncManager.Instance.SaveTransactions( mSyncProfileID, currentTransactions );
 			if ( EServiceResponseStatus.Success == operationResponse.Status )
 			{
-				BaseSingleton< CSyncManager >.Instance.UpdateCache( true );
+				CSyncManager.Instance.UpdateCache( true );
 			}
 			else
 			{
@@ -538,10 +538,10 @@ namespace Dratavo.FenlaLia.Common
 				return new CServiceResponse( EServiceResponseStatus.NotFound );
 			}
 
-			CServiceResponse operationResponse = BaseSingleton< CSyncManager >.Instance.LeaveGroup( mSyncProfileID, currentComputer.ComputerID, GameInstance.Guid );
+			CServiceResponse operationResponse = CSyncManager.Instance.LeaveGroup( mSyncProfileID, currentComputer.ComputerID, GameInstance.Guid );
 			if ( EServiceResponseStatus.Success == operationResponse.Status )
 			{
-				BaseSingleton< CSyncManager >.Instance.UpdateCache( true );
+				CSyncManager.Instance.UpdateCache( true );
 				mSyncProfileID = 0;
 				OnPropertyChanged( "SyncedGameInstance" );
 				OnPropertyChanged( "SyncedComputers" );
@@ -585,12 +585,12 @@ namespace Dratavo.FenlaLia.Common
 				return EAddonSyncResult.PreApply;
 			}
 
-			BaseSingleton< CSyncManager >.Instance.UpdateCache( false );
+			CSyncManager.Instance.UpdateCache( false );
 			CSyncedGameInstance groupInfo = SyncedGameInstance;
 
 			// Update cache
 			List< Int32 > addonIDs = groupInfo.Addons.Select( p => p.AddonID ).ToList();
-			BaseSingleton< CAddOnDatabase >.Instance.UpdateCache( addonIDs, false );
+			CAddOnDatabase.Instance.UpdateCache( addonIDs, false );
 
 			// auto delete stuff not needed for the snapshot as requested, if we do that.
 			if ( PreferenceAutoDelete )
@@ -610,7 +610,7 @@ namespace Dratavo.FenlaLia.Common
 			foreach ( CSyncedAddon snapshotAddon in syncedAddonIntersection )
 			{
 				CInstalledAddOn currentAddon = GameInstance.GetAddOnById( snapshotAddon.AddonID );
-				CAddOnFile installFile = BaseSingleton< CAddOnDatabase >.Instance.GetAddOnFileById( snapshotAddon.AddonID, snapshotAddon.FileID );
+				CAddOnFile installFile = CAddOnDatabase.Instance.GetAddOnFileById( snapshotAddon.AddonID, snapshotAddon.FileID );
 				if ( null != installFile )
 				{
 					// An older file of the same alternate kind is not installed; instead the local
@@ -632,7 +632,7 @@ namespace Dratavo.FenlaLia.Common
 			List< CSyncedAddon > syncedAddonNonIntersection = groupInfo.Addons.Where( p => GameInstance.InstalledAddOns.Count( a => a.Id == p.AddonID ) == 0 ).ToList();
 			foreach ( CSyncedAddon snapshotAddon in syncedAddonNonIntersection )
 			{
-				CAddOnFile installFile = BaseSingleton< CAddOnDatabase >.Instance.GetAddOnFileById( snapshotAddon.AddonID, snapshotAddon.FileID );
+				CAddOnFile installFile = CAddOnDatabase.Instance.GetAddOnFileById( snapshotAddon.AddonID, snapshotAddon.FileID );
 				if ( null != installFile )
 				{
 					GameInstance.InstallAddOn( snapshotAddon.AddonID, installFile, true, true );

@@ -63,7 +63,7 @@ namespace Dratavo.FenlaLia.Common
 
             try
             {
-                string themePackHash = BaseSingleton<CServiceProxy>.Instance.TryCall<string>(
+                string themePackHash = CServiceProxy.Instance.TryCall<string>(
                     delegate(ClientService.CClientServiceClient svc)
                     {
                         return svc.GetThemePackHash();

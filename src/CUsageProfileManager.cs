@@ -34,7 +34,7 @@ namespace Dratavo.FenlaLia.Common
                 return;
             }
 
-            BaseSingleton<CGameInstanceDatabase>.Instance.UpdateCheckCompleted += new EventHandler(Instance_UpdateCheckCompleted);
+            CGameInstanceDatabase.Instance.UpdateCheckCompleted += new EventHandler(Instance_UpdateCheckCompleted);
 
             _collectionWorker = new BackgroundWorker();
             _collectionWorker.DoWork += new DoWorkEventHandler(CollectionWorker_DoWork);
@@ -53,7 +53,7 @@ namespace Dratavo.FenlaLia.Common
         private static void CollectionWorker_DoWork(object sender, DoWorkEventArgs e)
         {
             List<Int32> installedAddonIds = new List<int>();
-            foreach (CGameInstance instance in BaseSingleton<CGameInstanceDatabase>.Instance.EnabledGamesInstances)
+            foreach (CGameInstance instance in CGameInstanceDatabase.Instance.EnabledGamesInstances)
             {
                 installedAddonIds.AddRange(instance.InstalledAddOns.Select(p => p.Id));
             }
@@ -69,7 +69,7 @@ namespace Dratavo.FenlaLia.Common
             // A failed report is only logged. Usage reporting never interrupts the app.
             try
             {
-                BaseSingleton<CServiceProxy>.Instance.TryCall<Boolean>((svc) => svc.SaveUsageProfile(usageProfile));
+                CServiceProxy.Instance.TryCall<Boolean>((svc) => svc.SaveUsageProfile(usageProfile));
             }
             catch (Exception ex)
             {
