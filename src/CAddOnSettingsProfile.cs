@@ -170,8 +170,8 @@ namespace Dratavo.FenlaLia.Common
 
             // This hashes the local files, not the server copy. Equal hashes mean the disk already
             // matches the last backup.
-            Int64 serverFingerprint = GetFingerprint();
-            if (serverFingerprint == GameInstance.SyncProfile.SyncedGameInstance.LastBackupFingerprint)
+            Int64 localFingerprint = GetFingerprint();
+            if (localFingerprint == GameInstance.SyncProfile.SyncedGameInstance.LastBackupFingerprint)
             {
                 return ERestoreBackupResult.AlreadyRestored;
             }

@@ -85,9 +85,9 @@ namespace Dratavo.FenlaLia.Common
 		{
 			try
 			{
-				System.Collections.Generic.List<CIncompatibleProcess> compatibleProcs = CRunningProcessHelper.GetAllIncompatibleProcesses();
-				if (compatibleProcs.Count == 0) return "None";
-				else return String.Join(Environment.NewLine, compatibleProcs.Select(p => p.LongIdentifier).ToArray());
+				System.Collections.Generic.List<CIncompatibleProcess> incompatibleProcesses = CRunningProcessHelper.GetAllIncompatibleProcesses();
+				if (incompatibleProcesses.Count == 0) return "None";
+				else return String.Join(Environment.NewLine, incompatibleProcesses.Select(p => p.LongIdentifier).ToArray());
 			}
 			catch
 			{

@@ -90,8 +90,8 @@ namespace Dratavo.FenlaLia.Common
         private static void ProcessLaunchCommand(string command)
         {
             // Get destination url
-            string fileCommand = command.Substring(command.EndingIndexOf("/launch") - 1);
-            Uri commandUri = new Uri(fileCommand);
+            string launchUrl = command.Substring(command.EndingIndexOf("/launch") - 1);
+            Uri commandUri = new Uri(launchUrl);
 
             CLinkUtility.LaunchWebsite(commandUri.ToString());
         }

@@ -128,8 +128,8 @@ namespace Dratavo.FenlaLia.Common
                 {
                     return 0;
                 }
-                IEnumerable<string> hashStrings = infos.Select(n => n.LastWriteTimeUtc.Ticks.ToString());
-                var fileTimeBytes = Encoding.ASCII.GetBytes(string.Join(",", hashStrings.ToArray()));
+                IEnumerable<string> tickStrings = infos.Select(n => n.LastWriteTimeUtc.Ticks.ToString());
+                var fileTimeBytes = Encoding.ASCII.GetBytes(string.Join(",", tickStrings.ToArray()));
 
                 return MurmurHash2.GetHashCode(ref fileTimeBytes, fileTimeBytes.Length, SEED);
             }
@@ -335,8 +335,8 @@ namespace Dratavo.FenlaLia.Common
             }
 
             // The text holds only digits and minus signs, so ASCII loses nothing.
-            byte[] finalHashStrUnicode = Encoding.ASCII.GetBytes(finalHashStr);
-            scanResult.Fingerprint = MurmurHash2.GetHashCode(ref finalHashStrUnicode, finalHashStrUnicode.Length, SEED);
+            byte[] finalHashBytes = Encoding.ASCII.GetBytes(finalHashStr);
+            scanResult.Fingerprint = MurmurHash2.GetHashCode(ref finalHashBytes, finalHashBytes.Length, SEED);
             scanResult.Status = EScanResultStatus.Success;
 
             #endregion

@@ -1059,8 +1059,8 @@ namespace Dratavo.FenlaLia.Common {
 
 
         public void CheckForPatch() {
-            CPatchManager mRequest = new CPatchManager();
-            mRequest.GetGameVersion(Path.Combine(InstallPath, Game.ExecutableFilename));
+            CPatchManager patchManager = new CPatchManager();
+            patchManager.GetGameVersion(Path.Combine(InstallPath, Game.ExecutableFilename));
         }
 
         /// <summary>
@@ -1472,14 +1472,14 @@ namespace Dratavo.FenlaLia.Common {
 
             // Repository hints are checked only for folders that had no fingerprint match and
             // whose query cache has expired.
-            List<CScanResult> pRepoMatches = unmatchedScans.Where(n => n.ContainsRepoFolder(AddOnPath) && n.IsQueryExpired).ToList(); //We should only check for repository hints on fuzzy matches, no reason to check on matched or unknown addons
+            List<CScanResult> pRepoScans = unmatchedScans.Where(n => n.ContainsRepoFolder(AddOnPath) && n.IsQueryExpired).ToList(); //We should only check for repository hints on fuzzy matches, no reason to check on matched or unknown addons
 
             List<CRepositoryMatch> pRepositoryMatches = new List<CRepositoryMatch>();
-            if (pRepoMatches.Count == 0) //none of the addons have an available repo
+            if (pRepoScans.Count == 0) //none of the addons have an available repo
                 return pRepositoryMatches;
 
             List<CRepositoryHint> repoHints = new List<CRepositoryHint>();
-            foreach (CScanResult check in pRepoMatches) {
+            foreach (CScanResult check in pRepoScans) {
 
                 DirectoryInfo pRepoFolder = check.GetRepoFolder(AddOnPath);
                 // Each folder's hint and each service lookup is isolated, so one failure skips
@@ -1528,9 +1528,9 @@ namespace Dratavo.FenlaLia.Common {
 
             }
 
-            foreach (int pCheckInt in pAddonsToRemove) {
-                RemoveAddOn(pCheckInt);
-                SyncProfile.SaveTransaction(ESyncTransactionType.Uninstallation, pCheckInt, 0);
+            foreach (int pAddonId in pAddonsToRemove) {
+                RemoveAddOn(pAddonId);
+                SyncProfile.SaveTransaction(ESyncTransactionType.Uninstallation, pAddonId, 0);
             }
 
         }
@@ -1624,8 +1624,8 @@ namespace Dratavo.FenlaLia.Common {
 
                 try {
                     ProcessMissingInstalls();
-                } catch (Exception qq) {
-                    Logger.Log("CGameInstance - Failure to process missing install matches! Message: {0}. Stack: {1}", ELogLevel.Info, qq.Message, qq.StackTrace);
+                } catch (Exception ex) {
+                    Logger.Log("CGameInstance - Failure to process missing install matches! Message: {0}. Stack: {1}", ELogLevel.Info, ex.Message, ex.StackTrace);
                 }
 
                 //Check for matches
@@ -1982,7 +1982,7 @@ namespace Dratavo.FenlaLia.Common {
         }
 
 
-        private void UninstallAddOnDependencies(CInstalledAddOn installedAddon, bool fromSync, bool uninstallDependencies, bool deleteSavedVariables) {
+        private void UninstallAddOnDependencies(CInstalledAddOn installedAddon, bool suppressTransaction, bool uninstallDependencies, bool deleteSavedVariables) {
 
             // Grab the addon file
             CAddOnFile pAddOnFile = installedAddon.InstalledFile;
@@ -2004,7 +2004,7 @@ namespace Dratavo.FenlaLia.Common {
 
                     // If the iteration didn't add a reference, we can safely remove it
                     if (refCount < 1)
-                        UninstallAddOn(pDependency.AddOnId, fromSync, uninstallDependencies, deleteSavedVariables);
+                        UninstallAddOn(pDependency.AddOnId, suppressTransaction, uninstallDependencies, deleteSavedVariables);
 
                 }
 

@@ -89,7 +89,7 @@ namespace Dratavo.FenlaLia.Common
 					_detectionWorker.WorkerSupportsCancellation = true;
 					_detectionWorker.WorkerReportsProgress = true;
 					_detectionWorker.DoWork += DetectionWorker_DoWork;
-					_detectionWorker.RunWorkerCompleted += mDetectionWorker_RunWorkerCompleted;
+					_detectionWorker.RunWorkerCompleted += DetectionWorker_RunWorkerCompleted;
 				}
 				return _detectionWorker;
 			}
@@ -100,7 +100,7 @@ namespace Dratavo.FenlaLia.Common
 		/// </summary>
 		/// <param name="sender"></param>
 		/// <param name="e"></param>
-		private void mDetectionWorker_RunWorkerCompleted(object sender, RunWorkerCompletedEventArgs e)
+		private void DetectionWorker_RunWorkerCompleted(object sender, RunWorkerCompletedEventArgs e)
 		{
 			// Notify that we are done detecting
 			if (this.DetectionComplete != null) {
@@ -565,13 +565,13 @@ namespace Dratavo.FenlaLia.Common
 			return guid;
 		}
 
-		private CGameInstance AddGameInstance(int instanceTypeID, string instanceName, string installPath, string instanceGuid)
+		private CGameInstance AddGameInstance(int gameTypeId, string instanceName, string installPath, string instanceGuid)
 		{
 			// Ids are max+1, not count+1, so ids of removed instances are not reused while a
 			// higher one exists.
 			int maxId = ((GamesInstances.Count == 0) ? 0 : (from p in GamesInstances select p.Id).Max());
 
-			CGameInstance newInstance = new CGameInstance(maxId + 1, instanceTypeID, instanceName, installPath, instanceGuid);
+			CGameInstance newInstance = new CGameInstance(maxId + 1, gameTypeId, instanceName, installPath, instanceGuid);
 			this.GamesInstances.AddSafely(newInstance);
 			CGameInstanceDatabase.Instance.RaisePropertyNotification("EnabledGamesInstances");
 			return newInstance;

@@ -227,9 +227,9 @@ namespace Dratavo.FenlaLia.Common
             get
             {
                 if (!IsFuzzyMatch || InstalledFile == null || InstalledFile.Modules == null) return null;
-                List<String> lstDeps = InstalledFile.Modules.Select(n => n.Foldername).ToList();
+                List<String> moduleFolders = InstalledFile.Modules.Select(n => n.Foldername).ToList();
 
-                return "Click here to accept this match, and allow the FenlaLia to re-install the indicated version." + Environment.NewLine + "Folders included in this addon: " + String.Join(", ", lstDeps.ToArray());
+                return "Click here to accept this match, and allow the FenlaLia to re-install the indicated version." + Environment.NewLine + "Folders included in this addon: " + String.Join(", ", moduleFolders.ToArray());
             }
         }
         public IEnumerable<String> Foldernames
@@ -288,9 +288,9 @@ namespace Dratavo.FenlaLia.Common
             if (mInstalledFile.Modules.Count != file.Modules.Count) return true;
             // Symmetric difference leaves fingerprints present on only one side; any leftover
             // means the contents differ. Duplicate fingerprints collapse in the set.
-            HashSet<long> foldernames = new HashSet<long>(mInstalledFile.Modules.Select(p => p.Fingerprint));
-            foldernames.SymmetricExceptWith(file.Modules.Select(p => p.Fingerprint));
-            if (foldernames.Count > 0) return true;
+            HashSet<long> fingerprints = new HashSet<long>(mInstalledFile.Modules.Select(p => p.Fingerprint));
+            fingerprints.SymmetricExceptWith(file.Modules.Select(p => p.Fingerprint));
+            if (fingerprints.Count > 0) return true;
             return false;
         }
 
@@ -905,16 +905,16 @@ namespace Dratavo.FenlaLia.Common
             {
                 if (_installState != value)
                 {
-                    bool noIsInstallingUpdate = false;
+                    bool notifyIsInstalling = false;
                     // IsInstalling is notified when leaving None or Installed, or entering
                     // None, Update or Installed.
                     if (_installState == EInstallState.None || _installState == EInstallState.Installed || value == EInstallState.None || value == EInstallState.Update || value == EInstallState.Installed)
                     {
-                        noIsInstallingUpdate = true;
+                        notifyIsInstalling = true;
                     }
                     _installState = value;
 
-                    if (noIsInstallingUpdate)
+                    if (notifyIsInstalling)
                     {
                         OnPropertyChanged("IsInstalling");
                     }
@@ -931,12 +931,12 @@ namespace Dratavo.FenlaLia.Common
         {
             get
             {
-                List<string> o = new List<string>();
+                List<string> authorNames = new List<string>();
                 foreach (CAddOnAuthor author in this.ParentAddOn.Authors)
                 {
-                    o.Add(author.Name);
+                    authorNames.Add(author.Name);
                 }
-                return String.Join(", ", o.ToArray());
+                return String.Join(", ", authorNames.ToArray());
             }
         }
 

@@ -56,8 +56,8 @@ namespace Dratavo.FenlaLia.Common
 		public static string GetClientSupportUrl()
 		{
 			// Redirect for client support
-			string signupUrlFormat = "https://auth.portal.example/NetworkService.asmx/setSession?sessionID={0}&redirectUrl={1}";
-			return signupUrlFormat.FormatWith(CServiceProxy.Instance.SessionID, ClientResources.Url_ClientSupport);
+			string supportUrlFormat = "https://auth.portal.example/NetworkService.asmx/setSession?sessionID={0}&redirectUrl={1}";
+			return supportUrlFormat.FormatWith(CServiceProxy.Instance.SessionID, ClientResources.Url_ClientSupport);
 		}
 
 		public static string GetUserTicketsUrl()

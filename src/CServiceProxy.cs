@@ -370,7 +370,7 @@ namespace Dratavo.FenlaLia.Common
 						throw;
 					}
 				}
-				catch (CommunicationException CommunicationException)
+				catch (CommunicationException ex)
 				{
 					if (!IsConnectionAvailable)
 					{
@@ -378,7 +378,7 @@ namespace Dratavo.FenlaLia.Common
 						throw;
 					}
 
-					Logger.Log("Service Proxy - Communication Exception! Details: {0}", ELogLevel.INFO, CommunicationException.CompleteDetails());
+					Logger.Log("Service Proxy - Communication Exception! Details: {0}", ELogLevel.INFO, ex.CompleteDetails());
 
 					// Attempt the connection again
 					// Are we fatal? If so, we've already done everything we can.

@@ -93,10 +93,10 @@ namespace Dratavo.FenlaLia.Common
 
                         Utility.UncompressFile(themePackZip, themePackDll);
 
-                        byte[] cacheFile = File.ReadAllBytes(themePackDll);
+                        byte[] downloadedFile = File.ReadAllBytes(themePackDll);
                         // The unzipped DLL must match the service hash before it is copied over
                         // the cache; a mismatch leaves the old pack in place.
-                        if(cacheFile.ComputeHash() != themePackHash)
+                        if(downloadedFile.ComputeHash() != themePackHash)
                         {
                             Logger.Log("Downloaded Theme Pack Does Not Match Expected Hash", Enumerations.ELogLevel.Error);
                             return;

@@ -13,21 +13,21 @@ namespace Dratavo.FenlaLia.Common
 		public static Int32 SortIndex( this EFileType fileType )
 		{
 			// Types not listed sort as 0, below every named type.
-			Int32 sortType = 0;
+			Int32 sortIndex = 0;
 			switch ( fileType )
 			{
 				case EFileType.Alpha:
-					sortType = 1;
+					sortIndex = 1;
 					break;
 				case EFileType.Beta:
-					sortType = 2;
+					sortIndex = 2;
 					break;
 				case EFileType.Release:
-					sortType = 3;
+					sortIndex = 3;
 					break;
 			}
 
-			return sortType;
+			return sortIndex;
 		}
 	}
 }

@@ -540,9 +540,9 @@ namespace Dratavo.FenlaLia.Common
 				localKey.SetValue("DeploymentProviderUrl", CDeploymentUtility.DeploymentUrl);
 				localKey.SetValue("IconFile", IconPath);
 
-				RegistryKey keyInfoProcServer32 = localKey.CreateSubKey("InProcServer32", RegistryKeyPermissionCheck.ReadWriteSubTree);
-				keyInfoProcServer32.SetValue("", "dfshim.dll");
-				keyInfoProcServer32.SetValue("ThreadingModel", "Apartment");
+				RegistryKey inProcServer32Key = localKey.CreateSubKey("InProcServer32", RegistryKeyPermissionCheck.ReadWriteSubTree);
+				inProcServer32Key.SetValue("", "dfshim.dll");
+				inProcServer32Key.SetValue("ThreadingModel", "Apartment");
 
 				rootKey.Close();
 
