@@ -34,10 +34,9 @@ namespace Dratavo.FenlaLia.Common
             // Type name plus every stack trace in the inner chain, so the same failure at the same
             // place gives the same hash while messages are ignored.
             string stampString = ex.GetType().Name + "-" + string.Join("-", ex.GetAllStackTraces());
-            byte[] stampStream = Encoding.UTF8.GetBytes(stampString);
+            byte[] stampBytes = Encoding.UTF8.GetBytes(stampString);
             // The fixed seed keeps hashes stable across runs and machines.
-            uint retVal = Dratavo.MurmurHash.MurmurHash2.GetHashCode(ref stampStream, stampStream.Length, SEED);
-            return retVal;
+            return Dratavo.MurmurHash.MurmurHash2.GetHashCode(ref stampBytes, stampBytes.Length, SEED);
         }
 
         public static List<Type> GetAllTypes(this Exception ex)
@@ -54,23 +53,22 @@ namespace Dratavo.FenlaLia.Common
         {
             try
             {
-                List<Type> lt = GetAllTypes(ex);
-                return lt.Contains(t);
+                return GetAllTypes(ex).Contains(t);
             }
             catch { return false; }
         }
 
         public static string[] GetAllStackTraces(this Exception ex)
         {
-            List<string> sts = new List<string>();
+            List<string> stackTraces = new List<string>();
             while(ex != null)
             {
                 // A null trace for a never-thrown exception becomes empty, so Join and hashing
                 // still work.
-                sts.Add(ex.StackTrace ?? string.Empty);
+                stackTraces.Add(ex.StackTrace ?? string.Empty);
                 ex = ex.InnerException;
             }
-            return sts.ToArray();
+            return stackTraces.ToArray();
         }
     }
 }
