@@ -74,9 +74,8 @@ namespace Dratavo.FenlaLia.Common
 			_isBusy = true;
 			try
 			{
-				CCampaign camp = CServiceProxy.Instance.TryCall(svc => svc.GetActiveCampaign());
 				// A null result clears the campaign and puts the user's own theme back.
-				ActiveCampaign = camp;
+				ActiveCampaign = CServiceProxy.Instance.TryCall(svc => svc.GetActiveCampaign());
 			}
 			catch(Exception ex)
 			{

@@ -104,7 +104,7 @@ namespace Dratavo.FenlaLia.Common
 			foreach (CCategory cat in gameCategories.Where(p => p.Id > 0 && p.ParentId == null).ToList().OrderBy(p => p.Name))
 			{
 				sortedCategories.Add(cat);
-				foreach (CCategory subCategory in gameCategories.Where<CCategory>(p => p.ParentId == cat.Id).OrderBy(p => p.Name))
+				foreach (CCategory subCategory in gameCategories.Where(p => p.ParentId == cat.Id).OrderBy(p => p.Name))
 				{ sortedCategories.Add(subCategory); }
 			}
 			return sortedCategories;

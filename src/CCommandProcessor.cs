@@ -207,9 +207,7 @@ namespace Dratavo.FenlaLia.Common
                 }
 
                 string fullFilename = (string)e.UserState;
-                bool fileExist = File.Exists(fullFilename);
-
-                if (fileExist)
+                if (File.Exists(fullFilename))
                     ProcessCCIPFile(fullFilename);
                 else
                     Logger.Log("CommandProcessor: File not found '{0}'", ELogLevel.Error, fullFilename);

@@ -53,7 +53,7 @@ namespace Dratavo.FenlaLia.Common
             CGameInstanceDatabase.Instance.InitializeInstances();
             CInstallManager.Instance.Start();
             CHardwareProfileManager.CollectHardwareReport();
-            ChangeState((EClientState.ONLINE));
+            ChangeState(EClientState.ONLINE);
         }
 
         private static void CServiceProxy_ServiceDisconnected(object sender, CEventArgs<bool, string> e)

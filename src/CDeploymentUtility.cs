@@ -115,8 +115,7 @@ namespace Dratavo.FenlaLia.Common
                 FileInfo[] files = new DirectoryInfo(desktopPath).GetFiles();
                 foreach(var file in files)
                 {
-                    string fn = file.Name;
-                    if(_desktopShortcutExpression.Match(fn).Success)
+                    if(_desktopShortcutExpression.Match(file.Name).Success)
                     {
                         file.Delete();
                     }

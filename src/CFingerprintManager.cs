@@ -56,14 +56,14 @@ namespace Dratavo.FenlaLia.Common
             try
             {
                 // Clean up stale cached scans
-                GameInstance.CachedScans.RemoveAll((CScanResult p) => p == null || p.Status == EScanResultStatus.Ignored || p.Status == EScanResultStatus.Error1 || !Directory.Exists(Path.Combine(GameInstance.AddOnPath.FullName, p.Foldername)));
+                GameInstance.CachedScans.RemoveAll(p => p == null || p.Status == EScanResultStatus.Ignored || p.Status == EScanResultStatus.Error1 || !Directory.Exists(Path.Combine(GameInstance.AddOnPath.FullName, p.Foldername)));
 
                 // Clean up failed scans
                 if (GameInstance.CachedScans.Count(p => p.Status == EScanResultStatus.Success) < 5)
                 {
                     // With fewer than 5 successful cached scans, every non-success entry is also
                     // dropped so those folders are scanned again.
-                    GameInstance.CachedScans.RemoveAll((CScanResult p) => p.Status != EScanResultStatus.Success);
+                    GameInstance.CachedScans.RemoveAll(p => p.Status != EScanResultStatus.Success);
                 }
             }
             catch (Exception e)
@@ -71,7 +71,7 @@ namespace Dratavo.FenlaLia.Common
                 // Any failure during cleanup discards the whole cache, so every folder is
                 // rescanned below.
                 GameInstance.CachedScans.Clear();
-                Logger.Log("Scanning Exception! Unable to remove stale cached scans. Message: {0}. Stack: {1}", ELogLevel.Error, new object[] { e.Message, e.StackTrace });
+                Logger.Log("Scanning Exception! Unable to remove stale cached scans. Message: {0}. Stack: {1}", ELogLevel.Error, e.Message, e.StackTrace);
             }
             //progress bar stuff
             foreach (var folder in directoryInfos)
@@ -79,7 +79,7 @@ namespace Dratavo.FenlaLia.Common
                 scanCount++;
                 // For example, the 3rd of 12 folders gives 0.25, which is reported as 25. Length
                 // is at least 1 inside this loop, so there is no division by zero.
-                progress = (double)scanCount / (double)directoryInfos.Length;
+                progress = (double)scanCount / directoryInfos.Length;
                 pWorker.ReportProgress((int)(progress * 100D));
 
                 // Look for cached scan matching folder name. If we find one, verify it.
@@ -135,7 +135,7 @@ namespace Dratavo.FenlaLia.Common
             }
             catch (Exception e)
             {
-                Logger.Log("CFingerprintManager GetFileDateHash Exception! Details: {0}", ELogLevel.Error, new object[] { e.CompleteDetails() });
+                Logger.Log("CFingerprintManager GetFileDateHash Exception! Details: {0}", ELogLevel.Error, e.CompleteDetails());
                 return 0;
             }
         }
@@ -155,7 +155,7 @@ namespace Dratavo.FenlaLia.Common
             }
             catch (Exception e)
             {
-                Logger.Log("CFingerprintManager ScanIsExpired Exception! Details: {0}", ELogLevel.Error, new object[] { e.CompleteDetails() });
+                Logger.Log("CFingerprintManager ScanIsExpired Exception! Details: {0}", ELogLevel.Error, e.CompleteDetails());
                 // If the folder cannot be listed, the cached result is kept rather than treated as
                 // expired.
                 return false;
@@ -213,25 +213,25 @@ namespace Dratavo.FenlaLia.Common
             }
             catch (SecurityException e)
             {
-                Logger.Log("CFingerprintManager - Scan Folder Security Exception: {0}", ELogLevel.Error, new object[] { e.CompleteDetails() });
+                Logger.Log("CFingerprintManager - Scan Folder Security Exception: {0}", ELogLevel.Error, e.CompleteDetails());
                 scanResult.Status = EScanResultStatus.Error1;
                 return scanResult;
             }
             catch (UnauthorizedAccessException uae)
             {
-                Logger.Log("CFingerprintManager - Scan Folder Unauthorized Access Exception: {0}", ELogLevel.Error, new object[] { uae.CompleteDetails() });
+                Logger.Log("CFingerprintManager - Scan Folder Unauthorized Access Exception: {0}", ELogLevel.Error, uae.CompleteDetails());
                 scanResult.Status = EScanResultStatus.Error1;
                 return scanResult;
             }
             catch (DirectoryNotFoundException dnfe)
             {
-                Logger.Log("CFingerprintManager - Directory Not Found Exception: {0}", ELogLevel.Error, new object[] { dnfe.CompleteDetails() });
+                Logger.Log("CFingerprintManager - Directory Not Found Exception: {0}", ELogLevel.Error, dnfe.CompleteDetails());
                 scanResult.Status = EScanResultStatus.IgnoredNoSize;
                 return scanResult;
             }
             catch (Exception e)
             {
-                Logger.Log("CFingerprintManager - GetFileSystemInfos Unknown Exception: {0}", ELogLevel.Error, new object[] { e.CompleteDetails() });
+                Logger.Log("CFingerprintManager - GetFileSystemInfos Unknown Exception: {0}", ELogLevel.Error, e.CompleteDetails());
                 scanResult.Status = EScanResultStatus.Error8;
                 return scanResult;
             }
@@ -248,25 +248,25 @@ namespace Dratavo.FenlaLia.Common
             }
             catch (SecurityException e)
             {
-                Logger.Log("CFingerprintManager - Scan Folder Security Exception: {0}", ELogLevel.Error, new object[] { e.CompleteDetails() });
+                Logger.Log("CFingerprintManager - Scan Folder Security Exception: {0}", ELogLevel.Error, e.CompleteDetails());
                 scanResult.Status = EScanResultStatus.Error1;
                 return scanResult;
             }
             catch (UnauthorizedAccessException uae)
             {
-                Logger.Log("CFingerprintManager - Scan Folder Unauthorized Access Exception: {0}", ELogLevel.Error, new object[] { uae.CompleteDetails() });
+                Logger.Log("CFingerprintManager - Scan Folder Unauthorized Access Exception: {0}", ELogLevel.Error, uae.CompleteDetails());
                 scanResult.Status = EScanResultStatus.Error1;
                 return scanResult;
             }
             catch (DirectoryNotFoundException dnfe)
             {
-                Logger.Log("CFingerprintManager - Directory Not Found Exception: {0}", ELogLevel.Error, new object[] { dnfe.CompleteDetails() });
+                Logger.Log("CFingerprintManager - Directory Not Found Exception: {0}", ELogLevel.Error, dnfe.CompleteDetails());
                 scanResult.Status = EScanResultStatus.IgnoredNoSize;
                 return scanResult;
             }
             catch (Exception e)
             {
-                Logger.Log("CFingerprintManager - GetMatchingFiles Unknown Exception: {0}", ELogLevel.Error, new object[] { e.CompleteDetails() });
+                Logger.Log("CFingerprintManager - GetMatchingFiles Unknown Exception: {0}", ELogLevel.Error, e.CompleteDetails());
                 scanResult.Status = EScanResultStatus.Error8;
                 return scanResult;
             }
@@ -300,19 +300,19 @@ namespace Dratavo.FenlaLia.Common
                 }
                 catch (SecurityException e)
                 {
-                    Logger.Log("CFingerprintManager - Get File Fingerprint Security Exception: {0}", ELogLevel.Error, new object[] { e.CompleteDetails() });
+                    Logger.Log("CFingerprintManager - Get File Fingerprint Security Exception: {0}", ELogLevel.Error, e.CompleteDetails());
                     scanResult.Status = EScanResultStatus.Error1;
                     return scanResult;
                 }
                 catch (UnauthorizedAccessException uae)
                 {
-                    Logger.Log("CFingerprintManager - Get File Fingerprint Unauthorized Access Exception: {0}", ELogLevel.Error, new object[] { uae.CompleteDetails() });
+                    Logger.Log("CFingerprintManager - Get File Fingerprint Unauthorized Access Exception: {0}", ELogLevel.Error, uae.CompleteDetails());
                     scanResult.Status = EScanResultStatus.Error1;
                     return scanResult;
                 }
                 catch (Exception e)
                 {
-                    Logger.Log("CFingerprintManager - Get File Fingerprint Exception: {0}", ELogLevel.Error, new object[] { e.CompleteDetails() });
+                    Logger.Log("CFingerprintManager - Get File Fingerprint Exception: {0}", ELogLevel.Error, e.CompleteDetails());
                     scanResult.Status = EScanResultStatus.Error8;
                     return scanResult;
                 }
@@ -414,7 +414,7 @@ namespace Dratavo.FenlaLia.Common
                 }
                 catch (Exception exception)
                 {
-                    Logger.Log("CFingerprintManager - Invalid include file: {0}. Exception: {1}.", ELogLevel.Error, new object[] { match.Groups[1].Value, exception.CompleteDetails() });
+                    Logger.Log("CFingerprintManager - Invalid include file: {0}. Exception: {1}.", ELogLevel.Error, match.Groups[1].Value, exception.CompleteDetails());
                     // An unusable path stops processing of all remaining includes in this file.
                     return;
                 }

@@ -376,7 +376,7 @@ namespace Dratavo.FenlaLia.Common {
         /// </summary>
         public string IconPath {
 
-            get { return String.Concat("/GameIcons/", GameTypeId, ".png"); }
+            get { return "/GameIcons/" + GameTypeId + ".png"; }
 
         }
 

@@ -179,7 +179,7 @@ namespace Dratavo.FenlaLia.Common
 
         public CObservableGameInstanceList GamesInstances
         {
-            get { return _collection.Data as CObservableGameInstanceList; }
+            get { return _collection.Data; }
         }
         public List<CGameInstance> EnabledGamesInstances
         {
@@ -245,10 +245,9 @@ namespace Dratavo.FenlaLia.Common
         /// </summary>
         private void CheckFileSystem()
         {
-            IEnumerable<CGameInstance> instances = EnabledGamesInstances;
             List<CGameInstance> incorrectInstances = new List<CGameInstance>();
 
-            foreach (CGameInstance instance in instances)
+            foreach (CGameInstance instance in EnabledGamesInstances)
             {
                 if (!Directory.Exists(instance.InstallPath)) continue;
 

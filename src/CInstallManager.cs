@@ -99,7 +99,7 @@ namespace Dratavo.FenlaLia.Common
                 // A failure here is reported on the add-on itself rather than thrown, so callers
                 // that queue in a loop keep going.
                 addon.InstallState = EInstallState.Failed;
-                addon.DownloadStatus = string.Format("Failed to Queue Update");
+                addon.DownloadStatus = "Failed to Queue Update";
                 addon.DownloadStatusMessage = string.Format("Exception Details: {0}", ex.Message);
             }
 

@@ -19,8 +19,7 @@ namespace Dratavo.FenlaLia.Common
         /// </summary>
         public string GetGameVersion(string executablePath)
         {
-            FileVersionInfo theinfo = FileVersionInfo.GetVersionInfo(executablePath);
-            return theinfo.FileVersion;
+            return FileVersionInfo.GetVersionInfo(executablePath).FileVersion;
         }
 
     }

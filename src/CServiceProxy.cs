@@ -652,8 +652,8 @@ namespace Dratavo.FenlaLia.Common
 
 			HttpTransportBindingElement _httpElement = new HttpTransportBindingElement();
 			_httpElement.AuthenticationScheme = System.Net.AuthenticationSchemes.Anonymous;
-			_httpElement.MaxBufferPoolSize = (Int64)524288;
-			_httpElement.MaxReceivedMessageSize = (Int64)2147483647;
+			_httpElement.MaxBufferPoolSize = 524288;
+			_httpElement.MaxReceivedMessageSize = Int32.MaxValue;
 			_httpElement.MaxBufferSize = Int32.MaxValue;
 			_httpElement.AllowCookies = false;
 			_httpElement.HostNameComparisonMode = System.ServiceModel.HostNameComparisonMode.StrongWildcard;

@@ -112,9 +112,7 @@ namespace Dratavo.FenlaLia.Common
         }
         public CSyncedGameInstance GetSyncedGameInstance(int id)
         {
-            var result = SyncedGameInstances.FirstOrDefault(p => p.InstanceID == id);
-
-            return result;
+            return SyncedGameInstances.FirstOrDefault(p => p.InstanceID == id);
         }
 
         public CServiceResponse<CSyncedGameInstance> CreateGroup(string instanceName, int gameID, string computerName, string instanceGUID, string instanceLabel)
