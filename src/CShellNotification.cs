@@ -56,9 +56,9 @@ namespace Dratavo.FenlaLia.Common
 
         public static void NotifyOfChange()
         {
-            // Same values as SHCNE_ASSOCCHANGED and SHCNF_FLUSHNOWAIT: announces a file
-            // association change without waiting for the shell to finish processing it.
-            SHChangeNotify(0x8000000, 0x2000, IntPtr.Zero, IntPtr.Zero);
+            // Announces a file association change without waiting for the shell to finish
+            // processing it.
+            SHChangeNotify((uint)ShellChangeNotificationEvents.SHCNE_ASSOCCHANGED, (uint)ShellChangeNotificationFlags.SHCNF_FLUSHNOWAIT, IntPtr.Zero, IntPtr.Zero);
         }
     }
 }
