@@ -1,7 +1,7 @@
 namespace Dratavo.FenlaLia.Enumerations
 {
 	/// <summary>
-	/// Names set and tested under different names are joined: NotInstalled and Ready are None, Installed is Finished.
+	/// NotInstalled and Ready are other names of None, and Installed of Finished.
 	/// </summary>
 	public enum EInstallState
 	{
