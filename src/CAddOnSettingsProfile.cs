@@ -168,8 +168,7 @@ namespace Dratavo.FenlaLia.Common
             // fingerprint rather than a stale one.
             CSyncManager.Instance.UpdateCache(false);
 
-            // This hashes the local files, not the server copy. Equal hashes mean the disk already
-            // matches the last backup.
+            // Equal hashes mean the disk already matches the last backup.
             Int64 localFingerprint = GetFingerprint();
             if (localFingerprint == GameInstance.SyncProfile.SyncedGameInstance.LastBackupFingerprint)
             {
